@@ -1,0 +1,5 @@
+using SysComp = System.ComponentModel;
+
+namespace NetFSTools
+{
+}

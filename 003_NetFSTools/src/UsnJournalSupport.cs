@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+using SDK = Microsoft.Win32.SafeHandles;
+
+namespace NetFSTools
+{
+}
