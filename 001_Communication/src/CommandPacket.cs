@@ -37,7 +37,7 @@ namespace Communication
         {
         }
 
-        internal CommandPacket(long requestId, String commandName, Byte channelIndex, Byte deviceIndex, Boolean isException, Object[] parameters)
+        internal CommandPacket(long requestId, String commandName, Byte channelIndex, Byte deviceIndex, Boolean isException, params Object[] parameters)
         {
             if (String.IsNullOrEmpty(commandName))
             {

@@ -30,6 +30,11 @@ namespace Communication
             Object result;
             Type type = dataValue.Type;
 
+            if (dataValue.Value == null && dataValue.ReferenceId == 0)
+            {
+                return null;
+            }
+
             if (__ReferenceIdToObjectMap.TryGetValue(dataValue.ReferenceId, out result))
             {
                 return result;
