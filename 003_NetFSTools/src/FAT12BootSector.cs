@@ -5,27 +5,30 @@ namespace NetFSTools
 {
     public class FAT12BootSector : FATBootSector
     {
+        FATStruc.SFAT16BootSector __FAT12BootSector;
+
         public FAT12BootSector(Segment bootSector) : base(FATType.FAT12)
         {
             if (!IsValid(bootSector))
                 throw new Exception("Boot sector is not a valid FAT12 boot sector");
+            __FAT12BootSector = (FATStruc.SFAT16BootSector)System.Runtime.InteropServices.Marshal.PtrToStructure(bootSector.Data, typeof(FATStruc.SFAT16BootSector));
         }
 
         /// <summary>
-        /// Reports zero sectors rather than reading the boot sector.
+        /// FAT12 shares the FAT16 layout of the boot sector.
         /// </summary>
         public override void Initialize()
         {
-            SetGeneralParameters(0);
+            if (__FAT12BootSector.bpb.sectors != 0)
+                SetGeneralParameters(__FAT12BootSector.bpb.sectors);
+            else
+                SetGeneralParameters(__FAT12BootSector.bpb.large_sectors);
         }
 
-        /// <summary>
-        /// Always false, so the constructor above always throws and CreateFATBootSector never
-        /// yields a FAT12 instance.
-        /// </summary>
         public static bool IsValid(Segment bootSector)
         {
-            return false;
+            uint tRes = 0;
+            return new FAT12BootSectorValidator().Validate(bootSector, null, ref tRes) != EStructureValidationStatus.Invalid;
         }
     }
 }

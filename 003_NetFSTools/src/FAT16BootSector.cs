@@ -23,8 +23,8 @@ namespace NetFSTools
         {
             FAT16BootSectorValidator tValidator = new FAT16BootSectorValidator();
             uint tRes = 0;
-            // A default FSValidationResult counts as failure; any other result counts as valid.
-            if (tValidator.Validate (bootSector, null, ref tRes) == default (FSValidationResult))
+            // Invalid counts as failure; any other result counts as valid.
+            if (tValidator.Validate (bootSector, null, ref tRes) == EStructureValidationStatus.Invalid)
             {
                 return (false);
             }

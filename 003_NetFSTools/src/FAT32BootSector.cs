@@ -36,8 +36,8 @@ namespace NetFSTools
         {
             FAT32BootSectorValidator v = new FAT32BootSectorValidator();
             uint offs = 0;
-            // Only a bad signature counts as invalid; any other validator result is accepted.
-            return (v.Validate(bootSector, null, ref offs) != FAT32BootSectorValidator.EResult.vrBadSignature);
+            // Only Invalid is refused; any other validator result is accepted.
+            return (v.Validate(bootSector, null, ref offs) != EStructureValidationStatus.Invalid);
         }
 
         /// <inheritdoc />

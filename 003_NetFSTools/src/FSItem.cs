@@ -212,4 +212,10 @@ public abstract class FSItem
 	}
 };
 
+[Flags]
+public enum FSItemUserBits : byte
+{
+	itemIsSelected = 0x01,
+}
+
 }; // end of namespace NetFSTools

@@ -37,7 +37,7 @@ namespace NetFSTools
                 }
             }
 
-            if (errcode != WinHelpers.ERROR_SUCCESS)
+            if (errcode != WinHelpers.NO_ERROR)
             {
                 throw new SegmentWriterException(new System.ComponentModel.Win32Exception((int)errcode).Message);
             }

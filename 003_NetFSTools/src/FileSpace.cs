@@ -3,14 +3,6 @@ using System.Runtime.InteropServices;
 namespace NetFSTools
 {
     /// <summary>
-    /// Open mode for OSFileSpace objects
-    /// </summary>
-    public enum OSFileOpenMode
-    { 
-        ReadOnly,
-        ReadWrite
-    }
-    /// <summary>
     /// linear or cluster space based on OS native file\device accessess
     /// </summary>
     public class OSFileSpace : IDisposable, IClusterSpace, ILinearSpace
@@ -153,7 +145,7 @@ namespace NetFSTools
         /// <param name="CacheLines">cache parameter</param>
         private void __Initialize(string FileName, OSFileOpenMode OpenMode, bool UseCache, int CacheBits, uint CacheLines)
         {
-            if (OpenMode == OSFileOpenMode.ReadOnly)
+            if (OpenMode == OSFileOpenMode.omReadOnly)
                 __Handle = OpenDeviceWRO(FileName);
             else
                 __Handle = OpenDeviceWRW(FileName);

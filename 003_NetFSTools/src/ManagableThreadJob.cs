@@ -4,30 +4,6 @@ using System.Reflection;
 namespace NetFSTools
 {
     /// <summary>
-    /// job completion states
-    /// </summary>
-    public enum ManageableThreadJobState
-    { 
-        /// <summary>
-        /// startup state
-        /// </summary>
-        Zero,
-        /// <summary>
-        /// running state
-        /// </summary>
-        Running,
-        /// <summary>
-        /// paused state
-        /// </summary>
-        Paused,
-        /// <summary>
-        /// job complete state
-        /// </summary>
-        Finished
-    }
-
-
-    /// <summary>
     /// thread job base class
     /// </summary>
     public abstract class ManagableThreadJob
@@ -35,7 +11,7 @@ namespace NetFSTools
         /// <summary>
         /// INTERNAL
         /// </summary>
-        ManageableThreadJobState __State = ManageableThreadJobState.Zero;
+        ManageableThreadJobState __State = ManageableThreadJobState.NotStarted;
         /// <summary>
         /// INTERNAL
         /// </summary>
@@ -352,7 +328,7 @@ namespace NetFSTools
         /// <param name="Context"></param>
         protected void Start(object Context)
         {
-            if (__State != ManageableThreadJobState.Zero)
+            if (__State != ManageableThreadJobState.NotStarted)
                 throw new InvalidOperationException("Invalid usage of " + GetType().Name + " Start called, but state is " + __State);
             __TargetThread.Name = GetType().Name;
             __TargetThread.Start(Context);

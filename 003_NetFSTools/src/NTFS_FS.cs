@@ -88,10 +88,9 @@ namespace NetFSTools
 		{
 			get
 			{
-				UInt32 DataPos = (UInt32)(IntPtr)__Segment.Data;
+				IntPtr DataPos = __Segment.Data;
 
-				UInt32 NamePtrValue = (UInt32)(DataPos + __Offset + NameOffset);
-				IntPtr NamePtr = (IntPtr)NamePtrValue;
+				IntPtr NamePtr = IntPtr.Add( DataPos, (int)(__Offset + NameOffset) );
 				String NameStr;
 
 				NameStr = Marshal.PtrToStringUni( NamePtr, NameLength);
@@ -219,7 +218,7 @@ namespace NetFSTools
 			if (AOffset + AAttrSize > ASegment.Size)
 				throw new Exception( "FILE_NAME_ATTR overflows segment" );
 
-			if ((this.FileNameType & ~(FILE_NAME_TYPE_FLAGS.FILE_NAME_POSIX | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32AND_DOS)) != 0)
+			if ((this.FileNameType & ~(FILE_NAME_TYPE_FLAGS.FILE_NAME_POSIX | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32_AND_DOS)) != 0)
 				throw new Exception( "FILE_NAME_ATTR invalid file name type" );
 
 			if (__Offset + 0x42 + FileNameLength > ASegment.Size)
@@ -354,9 +353,8 @@ namespace NetFSTools
 		{
 			get
 			{
-				UInt32 SegPos = (UInt32)(IntPtr)__Segment.Data;
-				UInt32 FNamePos = (UInt32)(SegPos + __Offset + 0x42);
-				IntPtr FNamePtr = (IntPtr)FNamePos;
+				IntPtr SegPos = __Segment.Data;
+				IntPtr FNamePtr = IntPtr.Add( SegPos, (int)__Offset + 0x42 );
 
 				return Marshal.PtrToStringUni( FNamePtr, this.FileNameLength );
 			}
@@ -394,27 +392,27 @@ namespace NetFSTools
 			}
 		}
 
-		public System.IO.FileAttributes	Attributes
+		public FileAttributes	Attributes
 		{
 			get
 			{
-				System.IO.FileAttributes	OutAttrFlags = (System.IO.FileAttributes)0;
+				FileAttributes	OutAttrFlags = (FileAttributes)0;
 				FILE_ATTR_FLAGS				NTFSFlags = this.FileAttrFlags;
 
 				if ((NTFSFlags & FILE_ATTR_FLAGS.FILE_ATTR_HIDDEN) == FILE_ATTR_FLAGS.FILE_ATTR_HIDDEN)
-					OutAttrFlags |= System.IO.FileAttributes.Hidden;
+					OutAttrFlags |= FileAttributes.Hidden;
 
 				if ((NTFSFlags & FILE_ATTR_FLAGS.FILE_ATTR_ARCHIVE) == FILE_ATTR_FLAGS.FILE_ATTR_ARCHIVE)
-					OutAttrFlags |= System.IO.FileAttributes.Archive;
+					OutAttrFlags |= FileAttributes.Archive;
 
 				if ((NTFSFlags & FILE_ATTR_FLAGS.FILE_ATTR_READONLY) == FILE_ATTR_FLAGS.FILE_ATTR_READONLY)
-					OutAttrFlags |= System.IO.FileAttributes.ReadOnly;
+					OutAttrFlags |= FileAttributes.ReadOnly;
 
 				if ((NTFSFlags & FILE_ATTR_FLAGS.FILE_ATTR_SYSTEM) == FILE_ATTR_FLAGS.FILE_ATTR_SYSTEM)
-					OutAttrFlags |= System.IO.FileAttributes.System;
+					OutAttrFlags |= FileAttributes.System;
 
 				if ((NTFSFlags & FILE_ATTR_FLAGS.FILE_ATTR_TEMPORARY) == FILE_ATTR_FLAGS.FILE_ATTR_TEMPORARY)
-					OutAttrFlags |= System.IO.FileAttributes.Temporary;
+					OutAttrFlags |= FileAttributes.Temporary;
 
 				return OutAttrFlags;
 			}
@@ -531,10 +529,9 @@ namespace NetFSTools
 		{
 			get
 			{
-				UInt32 SegPos = (UInt32)(IntPtr)__Segment.Data;
+				IntPtr SegPos = __Segment.Data;
 
-				UInt32 NameAddr = SegPos + __Offset + 0x1A;
-				IntPtr NamePtr = (IntPtr)NameAddr;
+				IntPtr NamePtr = IntPtr.Add( SegPos, (int)__Offset + 0x1A );
 
 				return Marshal.PtrToStringUni( NamePtr, this.NameLength );
 			}
@@ -872,7 +869,7 @@ namespace NetFSTools
 				if (__CachedExtents != null)
 					return ( __CachedExtents );
 
-				__CachedExtents = __DecodeExtents( (IntPtr)((UInt32)(IntPtr)this.Segment.Data + (UInt32)Offset + MappingPairsOffset),
+				__CachedExtents = __DecodeExtents( IntPtr.Add( this.Segment.Data, (int)(Offset + MappingPairsOffset) ),
 					this.Length - this.MappingPairsOffset, this.LowestVCN );
 
 				return ( this.__CachedExtents );

@@ -22,7 +22,7 @@ namespace NetFSTools
 		private		ResourceQueue<Segment>					__FreeBuffers;
 		private		ILinearSpace							__Space;
 		private		UInt64									__CurrentReaderPosition;
-		private		bool									__ReadComplete;
+		private		volatile bool							__ReadComplete;
 
 		//------------------------------------------------------------------
 
@@ -179,15 +179,20 @@ namespace NetFSTools
 		{
 			lock (__ReadyBuffers)
 			{
-				// Once reading is complete this returns null without draining items still queued.
-				if (!ReadComplete)
+				// Buffers still queued are handed out after reading is complete; completion is
+				// read before the queue, so a buffer queued just before it is not missed.
+				while (true)
 				{
-					SpaceReaderQueueElement		el = __ReadyBuffers.Dequeue();
+					bool		complete	= ReadComplete;
 
-					return el;
-				}
-				else
-					return null;
+					if (__ReadyBuffers.Count > 0)
+						return __ReadyBuffers.Dequeue();
+
+					if (complete)
+						return null;
+
+					System.Threading.Thread.Sleep(1);
+				};
 			};
 		}
 
