@@ -72,7 +72,7 @@ namespace NetFSTools
 					totalSectors = (uint)Marshal.ReadInt32( Data.Data, 0x20 );
 				}
 
-				uint dataSectors = totalSectors - (reservedSectors + (numberOfFAT * spFAT16)) + rootDirSectors;
+				uint dataSectors = totalSectors - (reservedSectors + (numberOfFAT * spFAT16)) - rootDirSectors;
 				FATClusters = dataSectors / sectorsPerCluster;
 			}
 
@@ -115,7 +115,7 @@ namespace NetFSTools
 				{
 					if (FATClusters >= 4085 && FATClusters < 65525)
 					{
-						if (Marshal.ReadByte(Data.Data, 66) == 0x29)
+						if (Marshal.ReadByte(Data.Data, 0x26) == 0x29)
 						{
 							return EStructureValidationStatus.LooksLike;
 						}

@@ -137,11 +137,11 @@ namespace NetFSTools
                     return false;
 
                 // Cluster-count thresholds alone separate the types: below 4085 is FAT12, below
-                // 65525 FAT16, else FAT32; FAT16 and FAT32 also need the 0x29 signature byte at
-                // 0x42.
+                // 65525 FAT16, else FAT32; FAT16 and FAT32 also need the 0x29 signature byte, at
+                // 0x26 for FAT16 and at 0x42 for FAT32.
                 if (clusters < 4085)
                     FatType = EFatType.ftFAT12;
-                else if (clusters >= 4085 && clusters < 65525 && Marshal.ReadByte(sector.Data, 0x42) == 0x29)
+                else if (clusters >= 4085 && clusters < 65525 && Marshal.ReadByte(sector.Data, 0x26) == 0x29)
                     FatType = EFatType.ftFAT16;
                 else if (clusters >= 65525 && Marshal.ReadByte(sector.Data, 0x42) == 0x29)
                     FatType = EFatType.ftFAT32;

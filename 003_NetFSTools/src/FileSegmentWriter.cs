@@ -72,9 +72,8 @@ namespace NetFSTools
             get
             {
                 Int64 Result;
-                // A zero move from the current position (method 0 is FILE_BEGIN) returns the
-                // position, so a 0 passed as FILE_BEGIN here returns 0, not the current position.
-                WinHelpers.WinSetFilePointerEx(streamFile, 0, out Result, 0);
+                // A zero move from the current position returns the position.
+                WinHelpers.WinSetFilePointerEx(streamFile, 0, out Result, WinHelpers.FILE_CURRENT);
                 return Result;
             }
             // Moving past the end extends the file with zeros in 2 MiB writes plus a remainder.
