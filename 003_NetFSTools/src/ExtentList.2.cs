@@ -319,7 +319,7 @@ namespace NetFSTools
             ExtentList E = (ExtentList)obj;
             
             if (E.LowestVCN != this.LowestVCN || E.HighestVCN != this.HighestVCN || E.Count != Count || E.FragmentCount != FragmentCount
-                || E.MappingLength != E.MappingLength)
+                || E.MappingLength != MappingLength)
                 return false;
             
             for (int i = 0; i < Count; i++)

@@ -28,12 +28,7 @@ namespace NetFSTools.Tests
         [Fact]
         public void TableWithoutSignatureIsRefused()
         {
-            using (OSFileSpace space = Images.Open("fat12.img"))
-            {
-                Segment sector = new Segment(512);
-                space.ReadClusters(1, 1, sector);
-                Assert.Throws<PartitionTableError>(() => PartitionTable.EnumPartitions(new ZeroSpace()).ToArray());
-            }
+            Assert.Throws<PartitionTableError>(() => PartitionTable.EnumPartitions(new ZeroSpace()).ToArray());
         }
 
         static Segment Mbr(params byte[][] entries)

@@ -1,0 +1,107 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using NetFSTools;
+using Xunit;
+
+namespace NetFSTools.Tests
+{
+    public class ScannerTests
+    {
+        static FSScanner NewScanner(FSScannerContext context)
+        {
+            FSScanner scanner = new FSScanner(context, 50);
+            scanner.RegisterStructureValidator(new MBRValidator());
+            scanner.RegisterStructureValidator(new FAT12BootSectorValidator());
+            scanner.RegisterStructureValidator(new FAT16BootSectorValidator());
+            scanner.RegisterStructureValidator(new FAT32BootSectorValidator());
+            scanner.RegisterStructureValidator(new BaseFileSignatureValidator(Encoding.ASCII.GetBytes("%PDF-"), "pdf"));
+            return scanner;
+        }
+
+        [Fact]
+        public void ScanFindsTablesBootSectorsAndSignaturesAndSurvivesSaveAndLoad()
+        {
+            using (OSFileSpace space = Images.Open("disk.img"))
+            {
+                FSScannerContext context = new FSScannerContext(space, 512);
+                FSScanner scanner = NewScanner(context);
+                int reports = 0;
+                scanner.OnReportNotify += s => reports++;
+                scanner.Start();
+                scanner.WaitCompletion();
+
+                Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, scanner.CompleteonStatus);
+                Assert.Equal(100u, scanner.CurrentActionPercent);
+                Assert.True(reports > 0);
+                FSStructure[] found = context.EnumStructures(EStructureClass.PartitionFS).ToArray();
+                Assert.Equal(new uint[] { 0, 2048, 8192 }, found.Select(s => s.Sector).ToArray());
+                Assert.IsType<FAT12BootSectorValidator>(found[1].GetValidator(context));
+                Assert.IsType<MBRValidator>(found[2].GetValidator(context));
+                Assert.Equal(3u, scanner.StructuresFound);
+                Assert.Equal(new uint[] { 1000 }, context.FileSignatureSectors[4].EnumItems().ToArray());
+                // the tables only look like one (MBRValidator never says Valid), so 2 of 4 count
+                Assert.Equal(2 * 255 / 4, context.Validate());
+
+                MemoryStream saved = new MemoryStream();
+                context.Save(saved);
+                saved.Position = 0;
+                FSScannerContext loaded = new FSScannerContext(saved, space);
+                Assert.Equal(found.Select(s => s.Sector), loaded.EnumStructures(EStructureClass.PartitionFS).Select(s => s.Sector));
+                Assert.Equal(512u, loaded.SectorSize);
+                Assert.Equal(new uint[] { 1000 }, loaded.FileSignatureSectors[4].EnumItems().ToArray());
+                Assert.True(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.PDF"));
+                Assert.False(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.txt"));
+            }
+        }
+
+        [Fact]
+        public void ValidateCountsStructuresThatNoLongerMatch()
+        {
+            string path = Images.Extract("disk.img");
+            FSScannerContext context;
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                context = new FSScannerContext(space, 512);
+                FSScanner scanner = NewScanner(context);
+                scanner.Start();
+                scanner.WaitCompletion();
+            }
+            using (FileStream f = File.OpenWrite(path))
+            {
+                f.Position = 1000 * 512;
+                f.WriteByte(0);
+            }
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                MemoryStream saved = new MemoryStream();
+                context.Save(saved);
+                saved.Position = 0;
+                // the signature is gone as well: 3 of the 4 structures checked count
+                Assert.Equal(3 * 255 / 4, new FSScannerContext(saved, space).Validate());
+            }
+        }
+
+        [Fact]
+        public void ScanCanBePausedResumedAndStopped()
+        {
+            using (OSFileSpace space = Images.Open("fat32.img"))
+            {
+                FSScannerContext context = new FSScannerContext(space, 512);
+                FSScanner scanner = NewScanner(context);
+                scanner.Start();
+                while (scanner.CurrentScannerPosition == 0) Thread.Sleep(1);
+                scanner.Pause();
+                Assert.Equal(ManageableThreadJobState.Paused, scanner.State);
+                ulong position = scanner.CurrentScannerPosition;
+                Thread.Sleep(200);
+                Assert.Equal(position, scanner.CurrentScannerPosition);
+                scanner.Resume();
+                scanner.Stop();
+                Assert.True(scanner.WaitCompletion(10000, false));
+                Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Stopped, scanner.CompleteonStatus);
+            }
+        }
+    }
+}
