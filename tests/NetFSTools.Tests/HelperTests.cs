@@ -52,7 +52,7 @@ namespace NetFSTools.Tests
         {
             using (OSFileSpace disk = Images.Open("disk.img"))
             {
-                LinearSubSpace sub = new LinearSubSpace(disk, 1000 * 512, 1024);
+                LinearSubSpace sub = new LinearSubSpace(disk, 12000 * 512, 1024);
                 Assert.Equal(1024ul, sub.Size);
                 Assert.Equal((byte)'%', Images.Read(sub, 0, 1)[0]);
                 Assert.Throws<SpaceException>(() => new LinearSubSpace(disk, disk.Size - 10, 11));

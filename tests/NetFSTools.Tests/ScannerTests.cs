@@ -40,7 +40,7 @@ namespace NetFSTools.Tests
                 Assert.IsType<FAT12BootSectorValidator>(found[1].GetValidator(context));
                 Assert.IsType<MBRValidator>(found[2].GetValidator(context));
                 Assert.Equal(3u, scanner.StructuresFound);
-                Assert.Equal(new uint[] { 1000 }, context.FileSignatureSectors[4].EnumItems().ToArray());
+                Assert.Equal(new uint[] { 12000 }, context.FileSignatureSectors[4].EnumItems().ToArray());
                 // the tables only look like one (MBRValidator never says Valid), so 2 of 4 count
                 Assert.Equal(2 * 255 / 4, context.Validate());
 
@@ -50,7 +50,7 @@ namespace NetFSTools.Tests
                 FSScannerContext loaded = new FSScannerContext(saved, space);
                 Assert.Equal(found.Select(s => s.Sector), loaded.EnumStructures(EStructureClass.PartitionFS).Select(s => s.Sector));
                 Assert.Equal(512u, loaded.SectorSize);
-                Assert.Equal(new uint[] { 1000 }, loaded.FileSignatureSectors[4].EnumItems().ToArray());
+                Assert.Equal(new uint[] { 12000 }, loaded.FileSignatureSectors[4].EnumItems().ToArray());
                 Assert.True(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.PDF"));
                 Assert.False(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.txt"));
             }
@@ -70,7 +70,7 @@ namespace NetFSTools.Tests
             }
             using (FileStream f = File.OpenWrite(path))
             {
-                f.Position = 1000 * 512;
+                f.Position = 12000 * 512;
                 f.WriteByte(0);
             }
             using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))

@@ -28,7 +28,7 @@ namespace NetFSTools.Tests
                 Assert.Equal(new ArraySegment<byte>(raw, 999 * 512, bytes.Length), bytes);
 
                 // unaligned linear read across clusters
-                Assert.Equal(new ArraySegment<byte>(raw, 1000 * 512 - 7, 1300), Images.Read(space, 1000 * 512 - 7, 1300));
+                Assert.Equal(new ArraySegment<byte>(raw, 12000 * 512 - 7, 1300), Images.Read(space, 12000 * 512 - 7, 1300));
 
                 Assert.Throws<SpaceAccessViolation>(() => space.ReadClusters(space.ClusterCount - 1, 2, new Segment(1024)));
                 Assert.Throws<SpaceException>(() => space.ReadClusters(0, 2, new Segment(512)));

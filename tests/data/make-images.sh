@@ -3,7 +3,7 @@
 # these tools). Needs root for the ntfs-3g mount, and Debian's dosfstools, mtools, fdisk, ntfs-3g
 # and attr.
 #   disk.img      MBR: FAT12 primary at 2048 (4096 sectors), extended at 8192 holding a logical
-#                 partition at 10240 (4096 sectors); "%PDF-1.4" signature at sector 1000
+#                 partition at 10240 (4096 sectors); "%PDF-1.4" signature at sector 12000 (in the last read buffer of a scan)
 #   fat12.img, fat16.img, fat32.img   plain FAT volumes, each holding HELLO.TXT
 #   ntfs.img      8 MiB NTFS volume (1 KiB clusters): docs/small.txt (resident, with stream "meta"),
 #                 docs/sub/big.bin (non-resident), packed/text.txt (compressed), gone.bin (deleted)
@@ -17,7 +17,7 @@ trap 'mountpoint -q "$work/mnt" && umount "$work/mnt"; rm -rf "$work"' EXIT
 truncate -s 8M "$work/disk.img"
 printf 'start=2048,size=4096,type=1\nstart=8192,size=6144,type=5\nstart=10240,size=4096,type=6\n' | sfdisk -q "$work/disk.img"
 mkfs.fat -F 12 -n PRIMARY --offset 2048 "$work/disk.img" 2048 >/dev/null
-printf '%%PDF-1.4 test document' | dd of="$work/disk.img" bs=512 seek=1000 conv=notrunc status=none
+printf '%%PDF-1.4 test document' | dd of="$work/disk.img" bs=512 seek=12000 conv=notrunc status=none
 
 # FAT volumes
 printf 'hello fat\n' > "$work/hello.txt"
