@@ -133,15 +133,16 @@ namespace NetFSTools
         }
 
         /// <summary>
-        /// Quick reads the root directory; Normal also reads every MFT record; Detailed also reads
-        /// every file's streams. A damaged structure throws.
+        /// Quick reads the root directory; Normal also reads every MFT record in use (records never
+        /// written are passed over); Detailed also reads every file's streams. A damaged structure
+        /// throws.
         /// </summary>
         public void Verify(VerifyLevel Level)
         {
             foreach (NTFSFileNameAttr FNA in __Root.EnumDirContents(__Space)) { }
             if (Level == VerifyLevel.Quick)
                 return;
-            foreach (NTFSFile File in __MFT.EnumFiles(null, this))
+            foreach (NTFSFile File in __MFT.EnumFiles(NTFSMFT.MFTEnumTolerantHandler, this))
             {
                 if (Level != VerifyLevel.Detailed || File.BaseEntry.IsDeleted)
                     continue;

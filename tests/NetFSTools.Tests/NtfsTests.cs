@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using NetFSTools;
+using Xunit;
+
+namespace NetFSTools.Tests
+{
+    public class NtfsTests
+    {
+        static string Lines()
+        {
+            StringBuilder text = new StringBuilder();
+            for (int i = 1; i <= 3000; i++) text.Append("line " + i + " of a compressible text\n");
+            return text.ToString();
+        }
+
+        [Fact]
+        public void MountsVolumeListsLooksUpAndCopiesFiles()
+        {
+            using (OSFileSpace space = Images.Open("ntfs.img"))
+            {
+                NTFS_FS fs = new NTFS_FS(space);
+                Assert.Equal("NTFS", fs.FSTypeName);
+                Assert.Equal("3.1", fs.FSVersion);
+                Assert.Equal(1024u, fs.Space.ClusterSize);
+                fs.Verify(VerifyLevel.Detailed);
+
+                string[] root = fs.EnumDirContents(fs.RootDirectory).Where(n => !n.IsAlias).Select(n => n.FileName).ToArray();
+                Assert.Contains("docs", root);
+                Assert.Contains("packed", root);
+                Assert.Contains("$MFT", root);
+                Assert.DoesNotContain("gone.bin", root);
+
+                Assert.True(FSHelpers.IsDirectory("docs/sub", fs));
+                Assert.Null(FSHelpers.FSObjectForPath("docs/missing.txt", fs));
+                IFSFile big = FSHelpers.FileForPath("/DOCS/sub/big.bin", fs);
+                Assert.Equal(new[] { "./docs/sub/big.bin" }, FSHelpers.PathForDescriptor(big.Descriptor, fs, false));
+
+                string dir = Images.NewDir();
+                FSHelpers.CopyFile(fs, big, Path.Combine(dir, "big"));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Images.DataDir, "big.bin")), File.ReadAllBytes(Path.Combine(dir, "big0")));
+
+                FSHelpers.CopyFile(fs, FSHelpers.FileForPath("docs/small.txt", fs), Path.Combine(dir, "small"));
+                Assert.Equal("a small resident file\n", File.ReadAllText(Path.Combine(dir, "small0")));
+                Assert.Equal("named stream data\n", File.ReadAllText(Path.Combine(dir, "small1")));
+
+                FSHelpers.CopyFile(fs, FSHelpers.FileForPath("packed/text.txt", fs), Path.Combine(dir, "text"));
+                Assert.Equal(Lines(), File.ReadAllText(Path.Combine(dir, "text0")));
+
+                List<string> walked = new List<string>();
+                Assert.True(FSHelpers.Walk(fs, fs.RootDirectory, (f, d, n, x) => { walked.Add(n.FileName); return n.FileName != "big.bin"; }, false) == false);
+                Assert.Contains("small.txt", walked);
+                Assert.Equal("big.bin", walked.Last());
+            }
+        }
+
+        [Fact]
+        public void MFTEnumerationFindsEveryRecordAndTheDeletedOne()
+        {
+            using (OSFileSpace space = Images.Open("ntfs.img"))
+            {
+                NTFS_FS fs = new NTFS_FS(space);
+                NTFSFileEntry[] entries = fs.MFT.EnumEntries(NTFSMFT.MFTEnumTolerantHandler).ToArray();
+                // records never written have no FILE magic and are passed over by the handler
+                Assert.InRange(entries.Length, 24, (int)fs.MFT.TotalMFTRecords);
+                Assert.Equal(new[] { "$MFT" }, entries[0].EnumFileNames().Select(n => n.FileName));
+                NTFSFile[] files = fs.MFT.EnumFiles(NTFSMFT.MFTEnumTolerantHandler, fs).ToArray();
+                NTFSFile gone = files.Single(f => f.HasFileName("gone.bin"));
+                Assert.True(gone.BaseEntry.IsDeleted);
+                Assert.Equal(6000ul, gone.DefaultDataStreamDescriptor.Size);
+                Assert.True(files.Single(f => f.HasFileName("sub")).BaseEntry.IsDirectoryEntry);
+                Assert.Equal(2, files.Single(f => f.HasFileName("small.txt")).DataStreamCount);
+            }
+        }
+
+        [Fact]
+        public void BitmapMarksUsedClusters()
+        {
+            using (OSFileSpace space = Images.Open("ntfs.img"))
+            {
+                NTFS_FS fs = new NTFS_FS(space);
+                NTFSBitmap bitmap = fs.Bitmap;
+                Assert.True(bitmap.BitCount >= fs.Space.ClusterCount);
+                Assert.True(bitmap.BitState(0)); // the boot sector
+
+                NTFSFile big = (NTFSFile)FSHelpers.FileForPath("docs/sub/big.bin", fs);
+                ExtentList mapping = ((NTFSBigDataStreamDescriptor)big.DefaultDataStreamDescriptor).ExtentList;
+                ExtentList byCluster = mapping.CreateReversedByTag();
+                Assert.Equal(byCluster.MappingLength, bitmap.ExtractOverlappedRegion(byCluster).MappingLength);
+
+                ulong free = 0;
+                Assert.True(bitmap.FindBitFrom(0, false, ref free));
+                ExtentList unused = new ExtentList();
+                unused.AddMapping(free, 0, 1);
+                Assert.Equal(0, bitmap.ExtractOverlappedRegion(unused).Count);
+            }
+        }
+    }
+}
