@@ -39,11 +39,11 @@ namespace GUILib
         {
             get
             {
-                if (_security == LockedStatus.LockedHigh)
+                if (_security == LockedStatus.lsLockedHigh)
                     return "Locked, High";
-                else if (_security == LockedStatus.LockedMaximum)
+                else if (_security == LockedStatus.lsLockedMaximum)
                     return "Locked, Maximum";
-                else if (_security == LockedStatus.OK)
+                else if (_security == LockedStatus.lsNotLocked)
                     return "Not Locked";
                 else
                     return "Unknown";

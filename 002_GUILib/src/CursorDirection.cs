@@ -1,0 +1,12 @@
+namespace GUILib
+{
+    /// <summary>
+    /// Direction in which SpeedGraph.AddValue moves the cursor.
+    /// </summary>
+    public enum CursorDirection
+    {
+        Forward,
+        Backward,
+        None,
+    }
+}
