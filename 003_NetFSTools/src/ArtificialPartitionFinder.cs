@@ -128,8 +128,9 @@ public class ArtificialPartitionFinder : PartitionFinder
 						Info.StartingSector			= (UInt32)dp.Distance;
 
 						// Maps each counter onto a status from 0 to 3; with min 20 and max 50, a
-						// counter of 50 gives (30 × 3) / 30 = 3.
-						Info.Status					= (EPartitionStatus)(((UInt32)(dp.Counter-minCompounts) * 3) / (maxCompounts - minCompounts));
+						// counter of 50 gives (30 × 3) / 30 = 3. When all counters are equal, each is the best.
+						Info.Status					= maxCompounts == minCompounts ? EPartitionStatus.Good :
+							(EPartitionStatus)(((UInt32)(dp.Counter-minCompounts) * 3) / (maxCompounts - minCompounts));
 					
 						// The partition is assumed to run to the end of the scanned space.
 						Info.SectorCount			= MaxSector - Info.StartingSector;

@@ -79,7 +79,8 @@ namespace NetFSTools
 
             public virtual string GenerateFileName (FSFileItem Item)
             {
-                return (RecoverFolderName + FSBlock.NodePath (Item, DataStreamDelimitter));
+                // NodePath separates with '\\'; the name on disk takes this machine's separator.
+                return ((RecoverFolderName + FSBlock.NodePath (Item, DataStreamDelimitter)).Replace ('\\', Path.DirectorySeparatorChar));
             }
 
             public virtual bool BasicPredRecoverControl (FSFileItem Item, Segment FirstDataBulk, string FileNameOnDisk)
@@ -231,18 +232,19 @@ namespace NetFSTools
             string tFullDirName = FileName;
             string[] tParts = tFullDirName.Split (new Char[] { '/', '\\' });
             string tWorkDirName = tParts [ 0 ];
-            if (!Directory.Exists (tWorkDirName))
+            // An absolute name starts with an empty part, the root, which is not created.
+            if (tWorkDirName != "" && !Directory.Exists (tWorkDirName))
             {
                 Directory.CreateDirectory (tWorkDirName);
             }
 
             for (int tIndex = 1; tIndex < tParts.Length; tIndex++)
             {
-                if (!Directory.Exists (tWorkDirName))
+                if (tWorkDirName != "" && !Directory.Exists (tWorkDirName))
                 {
                     Directory.CreateDirectory (tWorkDirName);
                 }
-                tWorkDirName = tWorkDirName + "\\" + tParts[ tIndex ];
+                tWorkDirName = tWorkDirName + Path.DirectorySeparatorChar + tParts[ tIndex ];
             }
         }
 

@@ -9,7 +9,7 @@ namespace NetFSTools.Tests
 {
     public class NtfsTests
     {
-        static string Lines()
+        internal static string Lines()
         {
             StringBuilder text = new StringBuilder();
             for (int i = 1; i <= 3000; i++) text.Append("line " + i + " of a compressible text\n");

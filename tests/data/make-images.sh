@@ -6,7 +6,8 @@
 #                 partition at 10240 (4096 sectors); "%PDF-1.4" signature at sector 12000 (in the last read buffer of a scan)
 #   fat12.img, fat16.img, fat32.img   plain FAT volumes, each holding HELLO.TXT
 #   ntfs.img      8 MiB NTFS volume (1 KiB clusters): docs/small.txt (resident, with stream "meta"),
-#                 docs/sub/big.bin (non-resident), packed/text.txt (compressed), gone.bin (deleted)
+#                 docs/sub/big.bin (non-resident), docs/report.pdf (non-resident, "%PDF-" signature),
+#                 packed/text.txt (compressed), gone.bin (deleted); big.bin and gone.bin are kept here
 #   ntfs-disk.img ntfs.img behind an MBR at sector 63
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -38,9 +39,11 @@ printf 'a small resident file\n' > "$work/mnt/docs/small.txt"
 printf 'named stream data\n' > "$work/mnt/docs/small.txt:meta"
 head -c 20000 /dev/urandom > "$work/big.bin"
 cp "$work/big.bin" "$work/mnt/docs/sub/big.bin"
+{ printf '%%PDF-1.4\n'; head -c 3000 /dev/urandom; } > "$work/mnt/docs/report.pdf"
 setfattr -n system.ntfs_attrib_be -v 0x00000800 "$work/mnt/packed"
 for i in $(seq 1 3000); do echo "line $i of a compressible text"; done > "$work/mnt/packed/text.txt"
-head -c 6000 /dev/urandom > "$work/mnt/gone.bin"
+head -c 6000 /dev/urandom > "$work/gone.bin"
+cp "$work/gone.bin" "$work/mnt/gone.bin"
 sync
 rm "$work/mnt/gone.bin"
 umount "$work/mnt"
@@ -51,4 +54,4 @@ cat "$work/ntfs.img" >> "$work/ntfs-disk.img"
 printf 'start=63,type=7\n' | sfdisk -q "$work/ntfs-disk.img"
 
 for f in disk fat12 fat16 fat32 ntfs ntfs-disk; do gzip -9 -n -c "$work/$f.img" > "$f.img.gz"; done
-cp "$work/big.bin" big.bin
+cp "$work/big.bin" "$work/gone.bin" .
