@@ -31,11 +31,6 @@ namespace NetFSTools
             get { return SectorSize * __Data.bpb.sectors_per_cluster; }
         }
 
-        public ulong NumberOfSectors
-        {
-            get { return __Data.number_of_sectors; }
-        }
-
         public ulong MFTStartCluster
         {
             get { return __Data.mft_lcn; }

@@ -102,24 +102,12 @@ namespace ATADevices.Information
 {
     public class ATAControllerInfo
     {
-        private string _name;
-        private ATAChannelInfo[] _channels;
-
         public ATAControllerInfo() { }
-
-        public string Name { get { return _name; } set { _name = value; } }
-        public ATAChannelInfo[] Channels { get { return _channels; } set { _channels = value; } }
     }
 
     public class ATAChannelInfo
     {
-        private ushort _basePort;
-        private ATADeviceInfo[] _devices;
-
         public ATAChannelInfo() { }
-
-        public ushort BasePort { get { return _basePort; } set { _basePort = value; } }
-        public ATADeviceInfo[] Devices { get { return _devices; } set { _devices = value; } }
     }
 
     public class ATADeviceInfo

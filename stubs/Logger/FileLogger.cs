@@ -6,11 +6,12 @@ namespace Logger
 {
     public static class FileLogger
     {
-        public static string LogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Communication.log");
+        private static readonly string LogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Communication.log");
+        private static readonly object Lock = new object();
 
         public static void WriteError(string message)
         {
-            lock (LogFile)
+            lock (Lock)
                 File.AppendAllText(LogFile, DateTime.Now.ToString("s") + " ERROR " + message + Environment.NewLine);
         }
     }

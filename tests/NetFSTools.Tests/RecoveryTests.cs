@@ -57,13 +57,25 @@ namespace NetFSTools.Tests
             throw new InvalidOperationException(name);
         }
 
-        static RecoverJob Recover(FileSystemBlock block, Func<RecoverJob, RecoverJob.RecoverConfiguration> configure, List<string> failed)
+        /// <summary>A copy of ntfs-disk.img whose MFT record of "name" is changed at its attribute of the given type.</summary>
+        static string PatchedImage(string name, uint type, Action<byte[], int> patch, out int record)
+        {
+            string path = Images.Extract("ntfs-disk.img");
+            byte[] image = File.ReadAllBytes(path);
+            int attribute;
+            FindAttribute(image, name, type, out record, out attribute);
+            patch(image, attribute);
+            File.WriteAllBytes(path, image);
+            return path;
+        }
+
+        static void Recover(FileSystemBlock block, Func<RecoverJob, RecoverJob.RecoverConfiguration> configure, List<string> recovered, List<string> failed)
         {
             RecoverJob job = new RecoverJob(0);
+            job.OnRecoverFileOk += (j, b, item, name) => recovered.Add(name);
             job.OnRecoverFileError += (j, b, item, name, e) => failed.Add(item.Name + ": " + e.Message);
             job.Start(block, configure(job));
             job.WaitCompletion();
-            return job;
         }
 
         [Fact]
@@ -117,12 +129,9 @@ namespace NetFSTools.Tests
         [Fact]
         public void RecordWithoutNameBecomesAnOrphanInTheLostFolder()
         {
-            string path = Images.Extract("ntfs-disk.img");
-            byte[] image = File.ReadAllBytes(path);
-            int record, attribute;
-            FindAttribute(image, "big.bin", 0x30, out record, out attribute);
-            image[attribute] = 0x40; // the FILE_NAME attribute becomes an object id
-            File.WriteAllBytes(path, image);
+            int record;
+            // the FILE_NAME attribute becomes an object id
+            string path = PatchedImage("big.bin", 0x30, (image, attribute) => image[attribute] = 0x40, out record);
             using (OSFileSpace disk = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
             {
                 FileSystemBlock block = Rebuild(disk, Scan(disk, false));
@@ -133,7 +142,7 @@ namespace NetFSTools.Tests
                 string output = Images.NewDir();
                 List<string> failed = new List<string>();
                 block.UserSelectItem(orphan, true);
-                Recover(block, job => new RecoverJob.UserSelectedFilesConfiguration(block, job) { RecoverFolderName = output }, failed);
+                Recover(block, job => new RecoverJob.UserSelectedFilesConfiguration(block, job) { RecoverFolderName = output }, new List<string>(), failed);
                 Assert.Empty(failed);
                 byte[] bytes = File.ReadAllBytes(Path.Combine(output, "Lost files and folders", orphan.Name));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Images.DataDir, "big.bin")), bytes.Take(20000));
@@ -148,11 +157,7 @@ namespace NetFSTools.Tests
                 FileSystemBlock block = Rebuild(disk, Scan(disk, false));
                 string output = Path.Combine(Images.NewDir(), "out") + "/";
                 List<string> recovered = new List<string>(), failed = new List<string>();
-                RecoverJob job = new RecoverJob(0);
-                job.OnRecoverFileOk += (j, b, item, name) => recovered.Add(name);
-                job.OnRecoverFileError += (j, b, item, name, e) => failed.Add(item.Name + ": " + e.Message);
-                job.Start(block, new RecoverJob.RecoverAllAutoConfiguration(block, job) { RecoverFolderName = output });
-                job.WaitCompletion();
+                Recover(block, job => new RecoverJob.RecoverAllAutoConfiguration(block, job) { RecoverFolderName = output }, recovered, failed);
 
                 // meta files without an unnamed stream have no data to give
                 Assert.Equal(new[] { "$ObjId", "$Quota", "$Reparse", "$Secure" }, failed.Select(f => f.Substring(0, f.IndexOf(':'))).OrderBy(n => n, StringComparer.Ordinal));
@@ -169,14 +174,13 @@ namespace NetFSTools.Tests
         [Fact]
         public void SelectedFilesGoToARelativeFolderAndAnUnreadableFileIsRemoved()
         {
-            string path = Images.Extract("ntfs-disk.img");
-            byte[] image = File.ReadAllBytes(path);
-            int record, attribute;
-            FindAttribute(image, "report.pdf", 0x80, out record, out attribute);
-            int pairs = attribute + BitConverter.ToUInt16(image, attribute + 0x20);
-            int lengthBytes = image[pairs] & 0xF, offsetBytes = image[pairs] >> 4;
-            image[pairs + lengthBytes + offsetBytes] = 0x7F; // the data run now starts far past the volume
-            File.WriteAllBytes(path, image);
+            int record;
+            // the data run now starts far past the volume
+            string path = PatchedImage("report.pdf", 0x80, (image, attribute) =>
+            {
+                int pairs = attribute + BitConverter.ToUInt16(image, attribute + 0x20);
+                image[pairs + (image[pairs] & 0xF) + (image[pairs] >> 4)] = 0x7F;
+            }, out record);
 
             string previous = Environment.CurrentDirectory;
             Environment.CurrentDirectory = Images.NewDir();
@@ -189,7 +193,7 @@ namespace NetFSTools.Tests
                     block.UserSelectItem(Child(block, docs, "small.txt"), true);
                     block.UserSelectItem(Child(block, docs, "report.pdf"), true);
                     List<string> failed = new List<string>();
-                    Recover(block, job => new RecoverJob.UserSelectedFilesConfiguration(block, job) { RecoverFolderName = "rel-out\\" }, failed);
+                    Recover(block, job => new RecoverJob.UserSelectedFilesConfiguration(block, job) { RecoverFolderName = "rel-out\\" }, new List<string>(), failed);
 
                     Assert.Single(failed);
                     Assert.StartsWith("report.pdf: ", failed[0]);
