@@ -101,6 +101,13 @@ public class ArtificialPartitionFinder : PartitionFinder
 				};
 
 				LDist.Sort();
+
+				// With no offset found there is no partition to report.
+				if (LDist.Count == 0)
+				{
+					SetupPercent(100);
+					return;
+				}
 				
 				SetupPercent(99);
 

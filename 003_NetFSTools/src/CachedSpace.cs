@@ -34,6 +34,15 @@ namespace NetFSTools
             }
         }
 
+        /// <summary>
+        /// Drops every line, so that reads after a write see the written clusters.
+        /// </summary>
+        public void Clear()
+        {
+            __Lines.Clear();
+            __Order.Clear();
+        }
+
         Segment __GetLine(ulong LineNo)
         {
             Segment Line;

@@ -83,8 +83,7 @@ namespace NetFSTools
 
           bool FatReadError = false;
 
-          // The last FAT sector is never sampled.
-          while (fat_sec < FATSize- 1)
+          while (fat_sec < FATSize)
           {
             SetupPercent((uint)(fat_sec * 100 / FATSize));
 

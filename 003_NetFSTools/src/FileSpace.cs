@@ -193,15 +193,16 @@ namespace NetFSTools
             {
                 __HDDSerial = "";
                 __HDDModel = "file";
-                // With a fixed cluster size the size comes from the file length and the count is
-                // rounded down, so a trailing partial cluster is not addressable; 10000 bytes at
-                // 4096 give 2 clusters.
+                // With a fixed cluster size the count comes from the file length rounded down, and
+                // the size from the count, so a trailing partial cluster is not addressable; 10000
+                // bytes at 4096 give 2 clusters and 8192 bytes.
                 __ClusterSize = __DefaultClusterSize;
                 long Size;
                 
                 WinHelpers.WinGetFileSizeEx(__Handle, out Size);
                 __Size = (ulong)Size;
                 __ClusterCount = (ulong)__Size / __ClusterSize;
+                __Size = __ClusterCount * __ClusterSize;
             }
             // The linearizer and cache both wrap this object, so they must be created after
             // cluster size and count are set.
@@ -272,6 +273,9 @@ namespace NetFSTools
             SpaceException.AssertParameters(this, StartCluster, ClusterCount, DataToWrite);
             if (!WriteDevice(__Handle, StartCluster, ClusterCount, __ClusterSize, DataToWrite.Data))
                 throw new SpaceIOException(StartCluster, ClusterCount, Marshal.GetLastWin32Error());
+            if (__Cache != null)
+                lock (__CacheLock)
+                    __Cache.Clear();
         }
 
         object __CacheLock = new object();

@@ -535,6 +535,9 @@ namespace NetFSTools
             {
                 if (__CompleteonStatus == JobCompleteonStatus.Incomplete)
                     __CompleteonStatus = JobCompleteonStatus.Normal;
+                // Finished is set before the finish handler and event, so WaitCompletion returns
+                // with the state already updated.
+                __State = ManageableThreadJobState.Finished;
                 try
                 {
                     SyncronizedCall(__OnFinishClient, this);
@@ -548,9 +551,6 @@ namespace NetFSTools
                     __FinishEvent.Set();                    
                     throw E2;
                 }
-                // Finished is set after the finish event and handler, so a waiter may briefly
-                // still read the previous state.
-                __State = ManageableThreadJobState.Finished;
             }
         }
 

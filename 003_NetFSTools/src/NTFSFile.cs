@@ -357,9 +357,9 @@ namespace NetFSTools
             if (__BaseEntry == null)
                 __BaseEntry = Entry;
 
-            // Keyed by the full reference of the record, sequence bits included, which is why the
-            // lookups in MFTRefs must match exactly.
-            __Entries[Entry.MFTRef] = Entry;
+            // Keyed by the record number without the sequence bits, as the attribute lists give
+            // the references in MFTRefs.
+            __Entries[Entry.MFTRef & CommonConstants.NTFS_MFT_REF_MASK] = Entry;
         }
 
         public NTFSDataStreamDescriptor DataDescriptorForName(string Name)

@@ -17,10 +17,34 @@ namespace NetFSTools
             return new NTFSFileEntry(Record, Disk.ClusterSize, false, CommonConstants.NTFS_MFT_REF_UNKNOWN);
         }
 
+        /// <summary>
+        /// A file whose attributes spill into extension records, gathered through the MFT of the
+        /// volume; null when the volume cannot be mounted.
+        /// </summary>
+        NTFSFile __WholeFile(NTFSFileEntry Entry, FileSystemBlock FSBlock)
+        {
+            try
+            {
+                NTFS_FS Volume = new NTFS_FS(FSBlock.PartitionSpace);
+                // an NTFS 3.1 record holds its own number at 0x2C
+                ulong BaseRef = Entry.IsBaseEntry ? (uint)System.Runtime.InteropServices.Marshal.ReadInt32(Entry.Segment.Data, 0x2C) : Entry.BaseMFTRef;
+                NTFSFile File = new NTFSFile();
+                File.Initialize(Volume.MFT.ReadMFTEntry(BaseRef), Volume.Space, Volume.MFT);
+                return File;
+            }
+            catch (NTFSException)
+            {
+                return null;
+            }
+        }
+
         NTFSDataStreamDescriptor __StreamDescriptor(FSFileItem Item, FileSystemBlock FSBlock, out NTFSFile File)
         {
+            NTFSFileEntry Entry = __ReadEntry(Item, FSBlock);
             File = new NTFSFile();
-            File.InitializeWithEntry(__ReadEntry(Item, FSBlock), FSBlock.ClusterSpace, true);
+            File.InitializeWithEntry(Entry, FSBlock.ClusterSpace, true);
+            if (File.DataDescriptorForName(Item.StreamName) == null && (!Entry.IsBaseEntry || File.MFTRefs.Count > 0))
+                File = __WholeFile(Entry, FSBlock) ?? File;
             NTFSDataStreamDescriptor Desc = File.DataDescriptorForName(Item.StreamName);
             if (Desc == null)
                 throw new NTFSException("No data stream '" + Item.StreamName + "' in the MFT record of " + Item.Name);

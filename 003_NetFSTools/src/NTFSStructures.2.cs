@@ -228,18 +228,18 @@ namespace NetFSTools
 
         public ulong DetermineDataStartCluster()
         {
-            return __FirstLCN(ATTR_TYPES.AT_DATA);
+            return __FirstLCN(ATTR_TYPES.AT_DATA, "");
         }
 
         public ulong DetermineINDXStartCluster()
         {
-            return __FirstLCN(ATTR_TYPES.AT_INDEX_ALLOCATION);
+            return __FirstLCN(ATTR_TYPES.AT_INDEX_ALLOCATION, "$I30");
         }
 
-        ulong __FirstLCN(ATTR_TYPES Type)
+        ulong __FirstLCN(ATTR_TYPES Type, string Name)
         {
             foreach (NTFSNonResidentTransport T in __NonResidents)
-                if (T.Type == Type && T.Name == "" && T.LowestVCN == 0)
+                if (T.Type == Type && T.Name == Name && T.LowestVCN == 0)
                     return T.FirstLCN;
             return ulong.MaxValue;
         }

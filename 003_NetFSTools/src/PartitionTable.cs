@@ -109,8 +109,9 @@ namespace NetFSTools
                 MBR.SPartitionEntry Entry = mbr.Entries[i];
                 
                 // For type 5, the position of the child table depends on the scheme in effect.
-                // Under the standard scheme it is relative to the current table. Under the 0F
-                // scheme it is relative to the base of the enclosing 0x0F partition.
+                // Under the standard scheme (in the MBR) it is relative to the MBR, and it starts
+                // the extended partition that the links of its chain are relative to. Under the
+                // 0F scheme it is relative to the base of the enclosing extended partition.
                 if (Entry.partition_type == 5) // extended partition
                 {
                     if (AddressScheme == PartitionAddressScheme.pasStandard)
@@ -124,7 +125,7 @@ namespace NetFSTools
 
                         // The extended entry itself is yielded before the partitions nested inside
                         // it.
-                        foreach (PartitionInfo Inf in __EnumPartitionsRecursive(DiskSpace, AbsoluteMbrSector + Entry.starting_sector, ExtendedBaseSector, AddressScheme, VisitedSectors))
+                        foreach (PartitionInfo Inf in __EnumPartitionsRecursive(DiskSpace, AbsoluteMbrSector + Entry.starting_sector, AbsoluteMbrSector + Entry.starting_sector, PartitionAddressScheme.pas0F, VisitedSectors))
                             yield return Inf;
                     }
                     else

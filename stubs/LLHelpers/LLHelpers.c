@@ -336,7 +336,7 @@ void *GetDiskMountPoints(const char *device_path)
         if (!device || !dir) continue;
         unescape(device);
         unescape(dir);
-        if (!belongs_to(device, device_path, real_device)) continue;
+        if (!belongs_to(device, real_device ? real_device : device_path, real_device)) continue;
         mp->paths = realloc(mp->paths, (mp->count + 1) * sizeof *mp->paths);
         mp->paths[mp->count++] = utf16_from_utf8(dir);
     }

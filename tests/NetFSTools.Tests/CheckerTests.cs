@@ -51,6 +51,16 @@ namespace NetFSTools.Tests
                 Assert.False(job.IsPartitionOK);
             }
 
+            // one-sector FATs (at 1 and 2) that differ in that sector
+            path = Images.Extract("fat12.img");
+            Patch(path, 2 * 512 + 100, 0x5A);
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                FATCheckerJob job = new FATCheckerJob(space, 0);
+                Assert.Equal(new[] { "Fat copies are different" }, Run(job));
+                Assert.False(job.IsPartitionOK);
+            }
+
             using (OSFileSpace space = Images.Open("ntfs.img"))
                 Assert.Equal(new[] { "Invalid FAT boot sector" }, Run(new FATCheckerJob(space, 0)));
         }
@@ -95,6 +105,10 @@ namespace NetFSTools.Tests
                 Assert.True(entries.Single(e => e.DetermineFileName() == "gone.bin").IsDeleted);
                 Assert.Contains(entries, e => e.DetermineFileName() == "$MFTMirr");
                 Assert.NotEmpty(context.EnumDirectorySignatures(typeof(INDXRecordValidator)));
+                // directories are placed at their first index block
+                Assert.NotEmpty(context.DirectoryPlacementSectors[1].EnumItems());
+                foreach (uint sector in context.DirectoryPlacementSectors[1].EnumItems())
+                    Assert.Equal(System.Text.Encoding.ASCII.GetBytes("INDX"), Images.Read(space, sector * 512ul, 4));
 
                 MemoryStream saved = new MemoryStream();
                 context.Save(saved);

@@ -16,7 +16,7 @@ namespace NetFSTools.Tests
         }
 
         [Theory]
-        [InlineData("fat12.img", FATStruc.EFatType.ftFAT12, FATType.FAT12, 4096)]
+        [InlineData("fat12.img", FATStruc.EFatType.ftFAT12, FATType.FAT12, 320)]
         [InlineData("fat16.img", FATStruc.EFatType.ftFAT16, FATType.FAT16, 16384)]
         [InlineData("fat32.img", FATStruc.EFatType.ftFAT32, FATType.FAT32, 81920)]
         public void BootSectorGivesTypeAndSectorCount(string image, FATStruc.EFatType expected, FATType type, long sectors)

@@ -36,7 +36,8 @@ namespace NetFSTools.Tests
         {
             public int ThreadId;
             public void Run() { Start(null); }
-            protected override void JobProc(object Context) { Thread.Sleep(100); }
+            public int Sleep = 100;
+            protected override void JobProc(object Context) { Thread.Sleep(Sleep); }
         }
 
         [Fact]
@@ -66,6 +67,18 @@ namespace NetFSTools.Tests
             Assert.Equal(ManageableThreadJobState.Finished, job.State);
             Assert.Equal("Counting", job.CurrentActionName);
             Assert.Throws<InvalidOperationException>(() => job.Run());
+        }
+
+        [Fact]
+        public void JobIsFinishedWhenWaitCompletionReturns()
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                PlainJob job = new PlainJob { Sleep = 0 };
+                job.Run();
+                job.WaitCompletion();
+                Assert.Equal(ManageableThreadJobState.Finished, job.State);
+            }
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using NetFSTools;
@@ -15,6 +17,12 @@ namespace NetFSTools.Tests
             Assert.True(proc.Count >= 1);
             Assert.Equal("/proc", proc.MountPoint(0));
             Assert.Equal(0u, new MountPoints(Images.Extract("fat12.img")).Count);
+
+            // a mounted device named by a path relative to the current folder
+            string device = File.ReadAllLines("/proc/mounts").Select(l => l.Split(' ')[0]).First(d => d.StartsWith("/") && File.Exists(d));
+            string relative = string.Concat(Enumerable.Repeat("../", Environment.CurrentDirectory.Count(c => c == '/'))) + device.Substring(1);
+            Assert.NotEqual(0u, new MountPoints(device).Count);
+            Assert.Equal(new MountPoints(device).Count, new MountPoints(relative).Count);
         }
 
         static string Hash(HashType type, string text)

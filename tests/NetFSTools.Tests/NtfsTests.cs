@@ -16,6 +16,12 @@ namespace NetFSTools.Tests
             return text.ToString();
         }
 
+        /// <summary>The contents of docs/many.txt and its streams s1..s14, sorted.</summary>
+        internal static string[] Many()
+        {
+            return new[] { "many streams\n" }.Concat(Enumerable.Range(1, 14).Select(i => "stream " + i + " holds a line of about sixty bytes of plain text\n")).OrderBy(t => t).ToArray();
+        }
+
         [Fact]
         public void MountsVolumeListsLooksUpAndCopiesFiles()
         {
@@ -46,6 +52,10 @@ namespace NetFSTools.Tests
                 Assert.Equal("a small resident file\n", File.ReadAllText(Path.Combine(dir, "small0")));
                 Assert.Equal("named stream data\n", File.ReadAllText(Path.Combine(dir, "small1")));
 
+                // 14 named streams spill into an extension record
+                FSHelpers.CopyFile(fs, FSHelpers.FileForPath("docs/many.txt", fs), Path.Combine(dir, "many"));
+                Assert.Equal(Many(), Enumerable.Range(0, 15).Select(i => File.ReadAllText(Path.Combine(dir, "many" + i))).OrderBy(t => t));
+
                 FSHelpers.CopyFile(fs, FSHelpers.FileForPath("packed/text.txt", fs), Path.Combine(dir, "text"));
                 Assert.Equal(Lines(), File.ReadAllText(Path.Combine(dir, "text0")));
 
@@ -72,6 +82,7 @@ namespace NetFSTools.Tests
                 Assert.Equal(6000ul, gone.DefaultDataStreamDescriptor.Size);
                 Assert.True(files.Single(f => f.HasFileName("sub")).BaseEntry.IsDirectoryEntry);
                 Assert.Equal(2, files.Single(f => f.HasFileName("small.txt")).DataStreamCount);
+                Assert.Equal(15, files.Single(f => f.HasFileName("many.txt")).DataStreamCount);
             }
         }
 

@@ -26,6 +26,26 @@ namespace NetFSTools.Tests
         }
 
         [Fact]
+        public void EveryLogicalPartitionOfAChainIsListedUnderBothExtendedTypes()
+        {
+            string path = Images.Extract("logical.img");
+            foreach (byte type in new byte[] { 0x05, 0x0F })
+            {
+                using (System.IO.FileStream f = System.IO.File.OpenWrite(path))
+                {
+                    f.Position = 446 + 4;
+                    f.WriteByte(type);
+                }
+                using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+                {
+                    PartitionInfo[] parts = PartitionTable.EnumPartitions(space).ToArray();
+                    Assert.Equal(64u, parts[0].StartingSector);
+                    Assert.Equal(new uint[] { 128, 512, 1024 }, parts.Where(p => p.PartitionType == EPartitionType.UNKPartition).Select(p => p.StartingSector));
+                }
+            }
+        }
+
+        [Fact]
         public void TableWithoutSignatureIsRefused()
         {
             Assert.Throws<PartitionTableError>(() => PartitionTable.EnumPartitions(new ZeroSpace()).ToArray());

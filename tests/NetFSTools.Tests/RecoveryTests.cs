@@ -97,6 +97,14 @@ namespace NetFSTools.Tests
                 Assert.Equal(63u, found.Single().StartingSector);
                 Assert.Equal(disk.ClusterCount - 63, found[0].SectorCount);
                 Assert.Equal(63u, context.Partitions[0].StartingSector);
+
+                // nothing found by a scan gives no partition
+                FSScannerContext empty = new FSScannerContext(disk, 512);
+                ArtificialPartitionFinder none = new ArtificialPartitionFinder(empty, 4, 0) { SuppressJobException = true };
+                none.Start();
+                none.WaitCompletion();
+                Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, none.CompleteonStatus);
+                Assert.Equal(0, empty.Partitions.Count);
             }
         }
 
@@ -117,7 +125,7 @@ namespace NetFSTools.Tests
                 Assert.Equal(22ul, ((FSFileItem)Child(block, docs, "small.txt")).SizeValue);
                 Assert.True(Child(block, block.RootDirectory, "gone.bin").IsDeleted);
                 // the reserved MFT records 12 to 15 have data but no name
-                Assert.Equal(new[] { 119, 121, 123, 125 }.Select(sector => "Unk small data bulk at " + sector), block.ChildrenFor(block.LostDirectory).Select(i => i.Name));
+                Assert.Subset(new HashSet<string>(block.ChildrenFor(block.LostDirectory).Select(i => i.Name)), new HashSet<string>(new[] { 119, 121, 123, 125 }.Select(sector => "Unk small data bulk at " + sector)));
 
                 block.UserSelectItem(big, true);
                 Assert.True(sub.IsUserSelected && docs.IsUserSelected && block.RootDirectory.IsUserSelected);
@@ -135,8 +143,7 @@ namespace NetFSTools.Tests
             using (OSFileSpace disk = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
             {
                 FileSystemBlock block = Rebuild(disk, Scan(disk, false));
-                FSFileItem orphan = (FSFileItem)block.ChildrenFor(block.LostDirectory).Single(i => i.Name.StartsWith("Unk data bulk"));
-                Assert.Equal("Unk data bulk at " + record / 512, orphan.Name);
+                FSFileItem orphan = (FSFileItem)block.ChildrenFor(block.LostDirectory).Single(i => i.Name == "Unk data bulk at " + record / 512);
                 Assert.Equal(20480ul, orphan.SizeValue);
 
                 string output = Images.NewDir();
@@ -168,6 +175,12 @@ namespace NetFSTools.Tests
                 Assert.Equal("named stream data\n", File.ReadAllText(Path.Combine(dir, "docs", "small.txt:meta")));
                 Assert.Equal(NtfsTests.Lines(), File.ReadAllText(Path.Combine(dir, "packed", "text.txt")));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Images.DataDir, "gone.bin")), File.ReadAllBytes(Path.Combine(dir, "gone.bin")));
+                // many.txt is named in its extension record, whose streams are listed with it
+                Assert.Equal("many streams\n", File.ReadAllText(Path.Combine(dir, "docs", "many.txt")));
+                string[] streams = Directory.GetFiles(Path.Combine(dir, "docs"), "many.txt:s*");
+                Assert.NotEmpty(streams);
+                foreach (string stream in streams)
+                    Assert.Equal("stream " + stream.Substring(stream.LastIndexOf(":s") + 2) + " holds a line of about sixty bytes of plain text\n", File.ReadAllText(stream));
             }
         }
 

@@ -84,6 +84,26 @@ namespace NetFSTools.Tests
         }
 
         [Fact]
+        public void ScanOfAFileWithAPartialLastClusterFindsItsSignatures()
+        {
+            string path = Path.Combine(Images.NewDir(), "odd.img");
+            byte[] raw = new byte[8192 * 512 + 100];
+            foreach (int sector in new[] { 5555, 7001 })
+                Encoding.ASCII.GetBytes("%PDF-1.4").CopyTo(raw, sector * 512);
+            File.WriteAllBytes(path, raw);
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                Assert.Equal(space.ClusterCount * 512, space.Size);
+                FSScannerContext context = new FSScannerContext(space, 512);
+                FSScanner scanner = NewScanner(context);
+                scanner.Start();
+                scanner.WaitCompletion();
+                Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, scanner.CompleteonStatus);
+                Assert.Equal(new uint[] { 5555, 7001 }, context.FileSignatureSectors[4].EnumItems().ToArray());
+            }
+        }
+
+        [Fact]
         public void ScanCanBePausedResumedAndStopped()
         {
             using (OSFileSpace space = Images.Open("fat32.img"))

@@ -39,12 +39,13 @@ namespace NetFSTools.Tests
         public void WritesClustersInReadWriteMode()
         {
             string path = Images.Extract("fat12.img");
-            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadWriteExisting, 512))
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadWriteExisting, 512, 2, 4))
             {
+                Segment back = new Segment(1024);
+                space.ReadClusters(10, 2, back);
                 Segment data = new Segment(1024);
                 for (uint i = 0; i < 1024; i++) data.SetBitState(i * 8, i % 3 == 0);
                 space.WriteClusters(10, 2, data);
-                Segment back = new Segment(1024);
                 space.ReadClusters(10, 2, back);
                 Assert.True(back.IsMemEqual(data));
             }
