@@ -277,9 +277,9 @@ namespace GUILib
                 this.DoubleBuffered = true;
             }
 
-            // Only the top 5-pixel strip is repainted, the band where the marker sits, assuming
-            // the plot starts at least 5 pixels down.
-            Rectangle r = new Rectangle(0, 0, this.Width, 5);
+            // Only the 5-pixel strip above the plot's top is repainted, the band where the marker
+            // sits.
+            Rectangle r = new Rectangle(0, __DrawingRegion.Y - 5, this.Width, 5);
             __MousePointerX = e.X;
             this.Invalidate(r);
         }

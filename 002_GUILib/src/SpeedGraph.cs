@@ -174,6 +174,10 @@ namespace GUILib
             {
                 return;
             }
+            // The column redrawn is the one whose slot range, as GetRoundData splits the columns,
+            // holds the sample; X * Width / MaxX can fall one column short of it.
+            while ((int)((x + 1) * __CurrentHScale) / __BlockSize <= new_value.X / __BlockSize)
+                x++;
 
             __GraphVertexLeft[x].X = x + __DrawingRect.X;
             __GraphVertexRight[x].X = x + __DrawingRect.X;
@@ -543,7 +547,7 @@ namespace GUILib
             int olx = 0;
             float ol = 0;
             // Applies the same per-column rule as AddValue to every column.
-            for (int x = 0; x < __DrawingRect.Width - 1; x++)
+            for (int x = 0; x < __DrawingRect.Width; x++)
             {
                 __GraphVertexLeft[x].X = x + __DrawingRect.X;
                 __GraphVertexRight[x].X = x + __DrawingRect.X;
@@ -590,6 +594,9 @@ namespace GUILib
                     }
                 }
             }
+            // OnPaint reads the columns up to Width + 1, which hold no data.
+            for (int x = __DrawingRect.Width; x <= __DrawingRect.Width + 1; x++)
+                __GraphVertexLeft[x].Y = __GraphVertexRight[x].Y = UNKNOWN_VALUE;
             ReCalcGuides();
             Invalidate();
         }

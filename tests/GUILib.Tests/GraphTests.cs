@@ -23,6 +23,35 @@ namespace GUILib.Tests
             }
         }
 
+        /// <summary>What the screen shows of the control: only what was repainted.</summary>
+        static int CountScreenPixels(Control control, Func<Color, bool> match)
+        {
+            using (Bitmap shot = new Bitmap(control.Width, control.Height))
+            {
+                using (Graphics g = Graphics.FromImage(shot))
+                    g.CopyFromScreen(control.PointToScreen(Point.Empty), Point.Empty, control.Size);
+                int count = 0;
+                for (int x = 0; x < shot.Width; x++)
+                    for (int y = 0; y < shot.Height; y++)
+                        if (match(shot.GetPixel(x, y))) count++;
+                return count;
+            }
+        }
+
+        /// <summary>Where the graph is drawn, after a full repaint.</summary>
+        static bool[,] GreenMap(Control control)
+        {
+            using (Bitmap shot = new Bitmap(control.Width, control.Height))
+            {
+                control.DrawToBitmap(shot, new Rectangle(0, 0, control.Width, control.Height));
+                bool[,] map = new bool[shot.Width, shot.Height];
+                for (int x = 0; x < shot.Width; x++)
+                    for (int y = 0; y < shot.Height; y++)
+                        map[x, y] = Green(shot.GetPixel(x, y));
+                return map;
+            }
+        }
+
         static bool Green(Color c) { return c.G > 100 && c.R < 60 && c.B < 60; }
 
         [Fact]
@@ -43,14 +72,19 @@ namespace GUILib.Tests
                 Application.DoEvents();
                 int drawn = CountPixels(graph, Green);
                 Assert.True(drawn > 200, "graph pixels: " + drawn);
+                bool[,] before = GreenMap(graph);
 
                 graph.ShowMaximums = true;
                 graph.MinimalView = true;
                 Application.DoEvents();
                 Assert.True(CountPixels(graph, Green) > 100);
 
-                graph.ColorScheme = new WhiteColorScheme();
+                // switched back, the graph is drawn as before
+                graph.ShowMaximums = false;
                 graph.MinimalView = false;
+                Assert.Equal(before, GreenMap(graph));
+
+                graph.ColorScheme = new WhiteColorScheme();
                 graph.Invalidate();
                 Application.DoEvents();
                 Assert.True(CountPixels(graph, c => c.R > 240 && c.G > 240 && c.B > 240) > 1000);
@@ -60,6 +94,33 @@ namespace GUILib.Tests
                 graph.Invalidate();
                 Application.DoEvents();
                 Assert.Equal(0, CountPixels(graph, Green));
+            }
+        }
+
+        [Fact]
+        public void SpeedGraphShowsNewerValuesWrittenBackwardOverOlderOnes()
+        {
+            using (Form form = new Form { Width = 600, Height = 300 })
+            {
+                // plot 502 x 200 pixels at (1, 1): units 900..999 are columns 452..501
+                SpeedGraph graph = new SpeedGraph { Width = 503, Height = 201, BlockSize = 1, MaxX = 1000, MinimalView = true };
+                form.Controls.Add(graph);
+                form.Show();
+                for (int x = 999; x >= 600; x--)
+                    graph.AddValue(new DataPoint(x, 1200000), CursorDirection.Backward);
+                for (int x = 999; x >= 900; x--)
+                    graph.AddValue(new DataPoint(x, 1600000), CursorDirection.Backward);
+                Application.DoEvents();
+
+                // with a top of 1.76M, 1.6M is at row 18 and 1.2M at row 63
+                bool[,] map = GreenMap(graph);
+                for (int x = 455; x < 500; x++)
+                {
+                    bool high = false, low = false;
+                    for (int y = 10; y < 200; y++)
+                        if (map[x + 1, y]) { if (y < 30) high = true; else low = true; }
+                    Assert.True(high && !low, "column " + x);
+                }
             }
         }
 
@@ -89,9 +150,9 @@ namespace GUILib.Tests
                 Application.DoEvents();
                 Assert.True(CountPixels(graph, c => c.B > 200 && c.R < 50) > 160 * 70);
 
-                // graph view of the renderer stand-in: plot area x 10..109, 100 blocks a pixel
+                // graph view of the renderer stand-in: plot area x 10..109 from row 20, 100 blocks a pixel
                 IntPtr view = Marshal.AllocHGlobal(40);
-                int[] rect = { 10, 8, 100, 60 };
+                int[] rect = { 10, 20, 100, 50 };
                 Marshal.Copy(rect, 0, view, 4);
                 Marshal.WriteInt64(view, 16, 5000);
                 Marshal.WriteInt64(view, 24, 100);
@@ -104,9 +165,11 @@ namespace GUILib.Tests
                 graph.Click(5);
                 Assert.Null(clicked);
 
+                // the marker above the plot shows once the mouse move is painted
+                Application.DoEvents();
                 graph.Hover(30);
                 Application.DoEvents();
-                Assert.True(CountPixels(graph, c => c.R > 150 && c.G > 150 && c.B > 150) > 0);
+                Assert.True(CountScreenPixels(graph, c => c.R > 100 && c.G > 100) > 0);
                 graph.Click(30);
                 Assert.Equal(5000 + 20 * 100, clicked.Lba);
                 Assert.Equal(42, clicked.TimeoutMs);
