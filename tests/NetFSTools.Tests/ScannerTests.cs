@@ -114,6 +114,8 @@ namespace NetFSTools.Tests
                 while (scanner.CurrentScannerPosition == 0) Thread.Sleep(1);
                 scanner.Pause();
                 Assert.Equal(ManageableThreadJobState.Paused, scanner.State);
+                // The reader adds the chunk it was reading just after leaving its pausable section.
+                Thread.Sleep(100);
                 ulong position = scanner.CurrentScannerPosition;
                 Thread.Sleep(200);
                 Assert.Equal(position, scanner.CurrentScannerPosition);
