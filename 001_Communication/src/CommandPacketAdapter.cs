@@ -181,7 +181,7 @@ namespace Communication
         {
             Object result;
 
-            FieldInfo[] fieldInfos = objectType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo[] fieldInfos = objectType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             List<DataValue> dataValues = new List<DataValue>(fieldInfos.Length);
 
             foreach (FieldInfo fieldInfo in fieldInfos)

@@ -147,7 +147,7 @@ namespace GUILib
         /// </summary>
         public void Navigate(object sender, RoutedEventArgs e)
         {
-            string newPage = GetNewPage(sender as Hyperlink);
+            string newPage = sender is Hyperlink ? GetNewPage((Hyperlink)sender) : null;
 
 
             if (newPage != null)

@@ -12,7 +12,7 @@ namespace GUILib
             if (!File.Exists(fn))
                 return 0;
 
-            FileStream f = new FileStream(fn, FileMode.Open);
+            FileStream f = new FileStream(fn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             try
             {
                 return f.Length;

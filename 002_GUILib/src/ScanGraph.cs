@@ -151,6 +151,7 @@ namespace GUILib
 
         protected override void OnSizeChanged(EventArgs e)
         {
+            base.OnSizeChanged(e);
             // Zero sizes occur when minimised; skipping them keeps the last valid bitmap size.
             if (this.Width == 0 || this.Height == 0)
                 return;
@@ -234,7 +235,7 @@ namespace GUILib
 
                 // Small downward triangle drawn just above the plot's top edge, pointing at the
                 // hovered column.
-                pe.Graphics.FillPath(this.PointerBrush, new System.Drawing.Drawing2D.GraphicsPath(
+                using (System.Drawing.Drawing2D.GraphicsPath pointerPath = new System.Drawing.Drawing2D.GraphicsPath(
                     new Point[] {
                         new Point(__MousePointerX - 3, __DrawingRegion.Y - 5),
                         new Point(__MousePointerX + 4, __DrawingRegion.Y - 5),
@@ -246,12 +247,14 @@ namespace GUILib
                         (byte)System.Drawing.Drawing2D.PathPointType.Line,
                         (byte)System.Drawing.Drawing2D.PathPointType.Line,
                         (byte)(System.Drawing.Drawing2D.PathPointType.Line | System.Drawing.Drawing2D.PathPointType.CloseSubpath)
-                    }));
+                    }))
+                    pe.Graphics.FillPath(this.PointerBrush, pointerPath);
             }
         }
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
+            base.OnMouseClick(e);
             // Same hit test as painting, so clicks report only where a marker would show.
             if (__ShowMousePointer && __QuickGraphHandle != IntPtr.Zero &&
                 __MousePointerX > __DrawingRegion.X && __MousePointerX < (__DrawingRegion.Width + __DrawingRegion.X))
@@ -269,6 +272,7 @@ namespace GUILib
         }
         protected override void OnMouseMove(MouseEventArgs e)
         {
+            base.OnMouseMove(e);
             if (!__ShowMousePointer)
             {
                 __ShowMousePointer = true;
@@ -286,6 +290,7 @@ namespace GUILib
 
         protected override void OnMouseLeave(EventArgs e)
         {
+            base.OnMouseLeave(e);
             // The marker strip is not invalidated here, so the marker stays until the next
             // repaint.
             __ShowMousePointer = false;

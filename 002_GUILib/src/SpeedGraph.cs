@@ -158,7 +158,9 @@ namespace GUILib
                 case CursorDirection.Forward:
                     // Moving forward, the slot after the sample becomes unknown, so the column at
                     // the cursor front reads unknown and no line runs ahead of the newest data.
-                    __GraphData[new_value.X / __BlockSize+1].Value = UNKNOWN_VALUE;
+                    // The last slot has no slot after it.
+                    if (new_value.X / __BlockSize + 1 < MAX_GRAPH_DATA)
+                        __GraphData[new_value.X / __BlockSize+1].Value = UNKNOWN_VALUE;
 
                     break;
                 case CursorDirection.Backward:
@@ -451,7 +453,7 @@ namespace GUILib
                 return 0;
             }
 
-            max_value = (int)(max_value * 1.1);
+            max_value = (long)(max_value * 1.1);
             if ((__MinMaxY != -1) && (__MinMaxY > max_value))
                 max_value = __MinMaxY;
 
@@ -676,6 +678,7 @@ namespace GUILib
         #region Overrides
         protected override void OnSizeChanged(EventArgs e)
         {
+            base.OnSizeChanged(e);
             if (!this.minimalView)
             {
                 // Margins are in character units; for example, seven digit widths on the left

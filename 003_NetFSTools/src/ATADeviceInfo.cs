@@ -94,12 +94,12 @@ namespace NetFSTools
                 __LockedStatus = LockedStatus.lsNotLocked;
 
 
-                // Word 128 holds the security status; the maximum bit is tested last, so it wins
-                // over the high bit when both are set.
-                if ((Marshal.ReadInt16(ptr, 256) & 0x0002) == 0x0002)
+                // Word 128 holds the security status: bit 2 is locked, and bit 8 gives the maximum
+                // level, tested last so it wins over high.
+                if ((Marshal.ReadInt16(ptr, 256) & 0x0004) == 0x0004)
                     __LockedStatus = LockedStatus.lsLockedHigh;
 
-                if ((Marshal.ReadInt16(ptr, 256) & 0x0100) == 0x0100)
+                if ((Marshal.ReadInt16(ptr, 256) & 0x0104) == 0x0104)
                     __LockedStatus = LockedStatus.lsLockedMaximum;
 
 

@@ -70,8 +70,9 @@ public class ArtificialPartitionFinder : PartitionFinder
 								int		distance		= (int)(Sectors[sectorPos] - Placements[placePos]);
 
 								// Only offsets that are whole multiples of 63 are kept, the usual
-								// partition alignment; for example 2016 is 32 × 63.
-								if (distance % 63 == 0)
+								// partition alignment; for example 2016 is 32 × 63. A signature
+								// below its placement gives no partition start.
+								if (distance >= 0 && distance % 63 == 0)
 								{
 									if (!Distances.TryGetValue(distance, out UInt32 Value))
 										Value = 0;

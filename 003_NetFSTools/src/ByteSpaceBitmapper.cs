@@ -84,7 +84,7 @@ namespace NetFSTools
                     {
                         UInt64 RelativePos = 0;
                         //Пытаемся найти бит в пределах буфера
-                        if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref RelativePos))
+                        if (__BufferedSegment.FindBitFrom(StartPos - __LoBufferedBit, Value, ref RelativePos) && RelativePos < __BufferedBits)
                         {
                             Pos = RelativePos + __LoBufferedBit;
                             return true;

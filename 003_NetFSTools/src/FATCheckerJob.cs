@@ -104,8 +104,9 @@ namespace NetFSTools
 
             int equ = 0;
 
-            // Counts matching pairs; with two copies equ is 0 or 1, with three it can reach 3, so
-            // the ratio may exceed 1.
+            // Counts matching pairs; the block adds their share of all pairs, so two copies add 0
+            // or 1 and three add a third per matching pair. A single copy has nothing to differ
+            // from.
             for (int j = 0; j < Fat16Boot.bpb.fats - 1; j++)
             {
               for (int k = j + 1; k < Fat16Boot.bpb.fats; k++)
@@ -115,7 +116,7 @@ namespace NetFSTools
               }
             }
 
-            EqCount += equ;
+            EqCount += Fat16Boot.bpb.fats > 1 ? equ * 2.0f / (Fat16Boot.bpb.fats * (Fat16Boot.bpb.fats - 1)) : 1;
             fat_sec += read_each;
             Blocks++;
           }

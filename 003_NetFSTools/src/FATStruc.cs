@@ -206,9 +206,10 @@ namespace NetFSTools
             else
                 fatSize = (uint)Marshal.ReadInt32(Sector.Data, 0x24);
 
+            // Metadata larger than the total leaves no data sectors and no clusters.
+            if ((ulong)reservedSectorCount + (ulong)fatCount * fatSize + rootDirSectorCount > totalSectorCount)
+                return 0;
             dataSectorCount = totalSectorCount;
-            // Unsigned subtraction; if the metadata is larger than the total, the result wraps to
-            // a huge value instead of going negative.
             dataSectorCount -= (reservedSectorCount + (((uint)fatCount) * fatSize) + rootDirSectorCount);
 
             clusterCount = dataSectorCount / sectorsPerCluster;

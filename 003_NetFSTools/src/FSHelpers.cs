@@ -63,9 +63,10 @@ namespace NetFSTools
         public static IFSFile FSObjectForPath(string Path, IFileSystem FileSystem)
         {
             bool CaseSens = FileSystem.IsFSCaseSensitive;
-            string TmpPath = Path;
-            // Both slash styles separate parts; empty parts from leading, doubled or trailing
-            // slashes are skipped.
+            // Trailing slashes are dropped, so a directory path ending in one resolves too.
+            string TmpPath = Path.TrimEnd('/', '\\');
+            // Both slash styles separate parts; empty parts from leading or doubled slashes are
+            // skipped.
             string[] Parts = TmpPath.Split(new char[] { '/', '\\' });
             IFSDirectory Cur = FileSystem.RootDirectory;
             int PartNo = 0;
@@ -74,8 +75,6 @@ namespace NetFSTools
                 PartNo++;
                 if (s == "")
                     continue;
-                // IsLast compares against the raw part count, so a path with a trailing slash
-                // never matches its last element and returns null.
                 bool IsLast = PartNo == Parts.Length;
                 if (IsLast)
                 {

@@ -302,8 +302,14 @@ namespace NetFSTools
                 lock (__CacheLock)
                 {
                     __UseDirectRead = true;
-                    __Cache.ReadClusters(StartCluster, ClusterCount, Destination);
-                    __UseDirectRead = false;
+                    try
+                    {
+                        __Cache.ReadClusters(StartCluster, ClusterCount, Destination);
+                    }
+                    finally
+                    {
+                        __UseDirectRead = false;
+                    }
                 }
             }
             else

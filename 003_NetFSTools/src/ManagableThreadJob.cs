@@ -214,15 +214,18 @@ namespace NetFSTools
             get { return __SyncronizationControl; }
             set
             {
-                // The semaphore keeps the target from changing while SyncronizedCall is
-                // dispatching; setting a control clears any WPF dispatcher so only one target is
-                // active.
+                // The semaphore keeps SyncronizedCall from reading the targets halfway through a
+                // change; setting a control clears any WPF dispatcher so only one target is
+                // active, and null clears the control.
                 __SyncControlSemaphore.WaitOne();
                 __WPFSyncronizationDispatcher = null;
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed -= new EventHandler(__SyncronizationControl_Disposed);
                 __SyncronizationControl = value;
                 // The handler drops the reference once the control is disposed so later calls run
                 // directly.
-                __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
+                if (__SyncronizationControl != null)
+                    __SyncronizationControl.Disposed += new EventHandler(__SyncronizationControl_Disposed);
                 __SyncControlSemaphore.Release();                
             }
         }
@@ -452,19 +455,24 @@ namespace NetFSTools
         {
             if (D == null)
                 return null;
+            // The targets are read under the semaphore and called after it is released, so the UI
+            // thread can set a new target while a call waits for it.
             __SyncControlSemaphore.WaitOne();
+            System.Windows.Forms.Control SyncronizationControl = __SyncronizationControl;
+            System.Windows.Threading.Dispatcher WPFSyncronizationDispatcher = __WPFSyncronizationDispatcher;
+            __SyncControlSemaphore.Release();
             try
             {
-                if (__SyncronizationControl != null)
+                if (SyncronizationControl != null)
                 {
                     // A control being disposed cannot marshal calls, so the delegate runs on the
                     // calling thread instead.
-                    if (!__SyncronizationControl.Disposing && !__SyncronizationControl.IsDisposed)
-                        return __SyncronizationControl.Invoke(D, args);
+                    if (!SyncronizationControl.Disposing && !SyncronizationControl.IsDisposed)
+                        return SyncronizationControl.Invoke(D, args);
                     else
                         return D.DynamicInvoke(args);
                 }
-                else if (__WPFSyncronizationDispatcher != null)
+                else if (WPFSyncronizationDispatcher != null)
                 {
                     // Dispatcher.Invoke takes the first argument separately from the rest, so args
                     // are split: (job, ex) becomes job plus an array holding ex.
@@ -473,10 +481,10 @@ namespace NetFSTools
                         object[] rest_args = new object[args.Length - 1];
                         object first_arg = args[0];
                         Array.Copy(args, 1, rest_args, 0, args.Length - 1);
-                        return __WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D, first_arg, rest_args);
+                        return WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D, first_arg, rest_args);
                     }
                     else
-                        return __WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D);
+                        return WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D);
                 }
                 else
                     return D.DynamicInvoke(args);
@@ -487,10 +495,6 @@ namespace NetFSTools
                 // handler is attached.
                 DoOnUnhandledException(this, E);
                 return null;
-            }
-            finally
-            {
-                __SyncControlSemaphore.Release();
             }
         }
 
@@ -547,8 +551,8 @@ namespace NetFSTools
                 }
                 catch (Exception E2)
                 {
-                    DoUnhandledException(E2);
                     __FinishEvent.Set();                    
+                    DoUnhandledException(E2);
                     throw E2;
                 }
             }

@@ -72,6 +72,7 @@ namespace NetFSTools
         /// date wins.
         /// </summary>
         Dictionary<UInt64, FSDirectoryItem> __DirItemsByMFTRefs = new Dictionary<UInt64, FSDirectoryItem>();
+        HashSet<FSDirectoryItem> __ItemsBeingAdded = new HashSet<FSDirectoryItem>();
         /// <summary>
         /// All file items to place in the final pass, each mapped to the sector of its MFT record.
         /// </summary>
@@ -307,8 +308,7 @@ namespace NetFSTools
         /// <summary>
         /// Adds a directory under its parent, first adding any missing ancestors known from the
         /// index scan; directories with an unknown parent go under the lost folder. Recurses once
-        /// per missing ancestor, so a very deep or looping parent chain could recurse without
-        /// bound.
+        /// per missing ancestor; a parent chain that loops back ends under the lost folder.
         /// </summary>
         private void __RecursiveAddWithParents(FileSystemBlock FSBlock, FSDirectoryItem Item)
         {
@@ -333,7 +333,8 @@ namespace NetFSTools
                 else
                 {
                     FSDirectoryItem ParentItem;
-                    if (__DirItemsByMFTRefs.TryGetValue((UInt64)Item.FSDependedParentTag, out ParentItem))
+                    __ItemsBeingAdded.Add(Item);
+                    if (__DirItemsByMFTRefs.TryGetValue((UInt64)Item.FSDependedParentTag, out ParentItem) && !__ItemsBeingAdded.Contains(ParentItem))
                     {
                         __RecursiveAddWithParents(FSBlock, ParentItem);
                         FSBlock.AddItem(Item, ParentItem);
@@ -342,6 +343,7 @@ namespace NetFSTools
                     {
                         FSBlock.AddItem(Item, FSBlock.LostDirectory);
                     }
+                    __ItemsBeingAdded.Remove(Item);
                 }
             }
 

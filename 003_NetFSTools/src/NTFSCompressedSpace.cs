@@ -33,7 +33,7 @@ namespace NetFSTools
         }
 
         /// <summary>
-        /// A block counts as compressed when a real extent covering its start is followed by a zero
+        /// A block counts as compressed when the real extents from its start are followed by a zero
         /// run and the two add up to a block boundary. Returns -1 if the start is unmapped.
         /// </summary>
         private int _is_compressed_block (ulong block_start_cluster, ref ulong compressed_clusters)
@@ -45,13 +45,18 @@ namespace NetFSTools
             }
 
             Extent tMapping0 = Mapping[ tMIndex0 ];
+            // The real clusters of a block may be split over several extents before the zero run.
+            ulong tRealClusters = tMapping0.Length - (block_start_cluster - tMapping0.VCN);
+            while (tMapping0.Tag != ulong.MaxValue - 1 && tRealClusters < __CompressionBlockClusters && tMIndex0 + 1 < Mapping.Count && Mapping[ tMIndex0 + 1 ].Tag != ulong.MaxValue - 1)
+            {
+                tRealClusters += Mapping[ ++tMIndex0 ].Length;
+            }
             if (tMapping0.Tag != ulong.MaxValue - 1 && tMIndex0 + 1 < Mapping.Count)
             {
                 Extent tMapping1 = Mapping[ tMIndex0 + 1 ];
                 if (tMapping1.Tag == ulong.MaxValue - 1)
                 {
-                    ulong tClustersToMainEnd = block_start_cluster - tMapping0.VCN;
-                    compressed_clusters = tMapping0.Length - tClustersToMainEnd;
+                    compressed_clusters = tRealClusters;
                     // For example, with 16-cluster blocks, 5 real clusters followed by 11 zero
                     // clusters make a block boundary, so the 5 clusters hold compressed data.
                     if (compressed_clusters < __CompressionBlockClusters && ((compressed_clusters + tMapping1.Length) & __CompressionBlockMask) == 0)
@@ -94,7 +99,7 @@ namespace NetFSTools
                     uint tCompressedBytes = (uint) tCompressedRestClusters * tClusterSize;
                     Segment tSegCB = new Segment (tCompressedBytes);
 
-                    // read the compressed block (this request will not cross extent's boundaries)
+                    // read the compressed block (the base space follows it over extent boundaries)
                     base.ReadClusters (tVCN & ~__CompressionBlockMask, (uint) tCompressedRestClusters, tSegCB);
 
                     // A non-zero return means failure; the whole block is decompressed into the

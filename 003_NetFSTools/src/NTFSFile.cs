@@ -37,7 +37,7 @@ namespace NetFSTools
             {
                 if (!IsCompletellyDefined)
                 {
-                    foreach (UInt64 addMftRef in MFTRefs)
+                    foreach (UInt64 addMftRef in MFTRefs.ToArray())
                     {
                         if (!__Entries.ContainsKey(addMftRef))
                         {

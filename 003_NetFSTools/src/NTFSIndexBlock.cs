@@ -58,7 +58,7 @@ public class NTFSIndexBlock
 
 		// For example, a 4096-byte block with 512-byte sectors and UsaCount 9 gets 8 fixups, at
 		// 510, 1022, ... up to 4094.
-		for (usaPos = 1; usaPos < usaCount && index < size; usaPos++, index += SectorSize)
+		for (usaPos = 1; usaPos < usaCount && index <= size; usaPos++, index += SectorSize)
 		{
 			Int16 uso_pos = Marshal.ReadInt16(__Segment.Data, (int)index-2);
 

@@ -195,8 +195,7 @@ namespace NetFSTools
         public NTFSFileEntry ReadMFTEntry(UInt64 MFTRef)
         {
             UInt64 baseRef = MFTRef & 0xFFFFFFFFFFFFUL;
-            // This check lets baseRef equal TotalMFTRecords through.
-            if (baseRef > this.TotalMFTRecords)
+            if (baseRef >= this.TotalMFTRecords)
                 throw new NTFSException("Invalid MFT reference: " + MFTRef);
 
             Segment numSeg = new Segment(__MFTRecordSize);
@@ -281,6 +280,8 @@ namespace NetFSTools
                     }
                     catch (NTFSException exc)
                     {
+                        // A file that could not be assembled is never yielded.
+                        mFile = null;
                         if (Handler != null)
                         {
                             if (!Handler(exc, fEnt.MFTRef))

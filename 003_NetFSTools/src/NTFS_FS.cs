@@ -221,7 +221,7 @@ namespace NetFSTools
 			if ((this.FileNameType & ~(FILE_NAME_TYPE_FLAGS.FILE_NAME_POSIX | FILE_NAME_TYPE_FLAGS.FILE_NAME_WIN32_AND_DOS)) != 0)
 				throw new Exception( "FILE_NAME_ATTR invalid file name type" );
 
-			if (__Offset + 0x42 + FileNameLength > ASegment.Size)
+			if (__Offset + 0x42 + FileNameLength * 2 > ASegment.Size)
 				throw new Exception( "FILE_NAME_ATTR invalid file name length" );
 
 			if (this.FileNameLength == 0)
@@ -265,13 +265,6 @@ namespace NetFSTools
 			get
 			{
 				UInt32 raw_value = (UInt32)Marshal.ReadInt32( __Segment.Data, (int)__Offset + 0x38 );
-
-				UInt32 b0 = raw_value & 0xFF;
-				UInt32 b1 = (raw_value >> 8) & 0xFF;
-				UInt32 b2 = (raw_value >> 16) & 0xFF;
-				UInt32 b3 = (raw_value >> 24) & 0xFF;
-
-				raw_value = (UInt32)((b0 << 24) | (b1 << 16) | (b2 << 8) | b3);
 
 				return (FILE_ATTR_FLAGS)raw_value; 
 			}
@@ -438,7 +431,8 @@ namespace NetFSTools
 		{
 			get
 			{
-				return (FileAttrFlags & FILE_ATTR_FLAGS.FILE_ATTR_DIRECTORY) == FILE_ATTR_FLAGS.FILE_ATTR_DIRECTORY;
+				// In a file name the directory flag is the index-present bit.
+				return (FileAttrFlags & FILE_ATTR_FLAGS.FILE_ATTR_DUP_FILE_NAME_INDEX_PRESENT) == FILE_ATTR_FLAGS.FILE_ATTR_DUP_FILE_NAME_INDEX_PRESENT;
 			}
 		}
 
@@ -958,7 +952,7 @@ namespace NetFSTools
 
 				RunOffset = 0;
 
-				if (Marshal.ReadByte( DataPtr, DecodedBytes + (int)OffsetSize - 1 ) >= 0x80)
+				if (OffsetSize > 0 && Marshal.ReadByte( DataPtr, DecodedBytes + (int)OffsetSize - 1 ) >= 0x80)
 					RunOffset = -1;
 				if (OffsetSize > 0)
 				{

@@ -342,6 +342,12 @@ namespace NetFSTools
                     }
                 }
 
+                // A stop before the last chunk leaves a partial file, which is a failure.
+                if (tToRead > 0)
+                {
+                    throw (new OperationCanceledException ("Recovery stopped: " + RecoverTargetName));
+                }
+
                 Config.ActionOnRecoverySuccess (Item, RecoverTargetName);
             }   
             catch (Exception E) 
@@ -349,8 +355,8 @@ namespace NetFSTools
                 // The handle is closed before the fail action so that a partial file can be
                 // deleted; setting it to -1 stops finally from closing it again.
                 CloseDevice (tOut);
-                Config.ActionOnRecoveryFail (Item, RecoverTargetName, E);
                 tOut = new IntPtr (-1);
+                Config.ActionOnRecoveryFail (Item, RecoverTargetName, E);
                 // Rethrowing E resets its stack trace; the caller only passes it on to the error
                 // event.
                 throw (E);

@@ -81,7 +81,10 @@ namespace NetFSTools
       base.DoOnFinish(Job);
 
       if (__ReportTimer != null)
+      {
         __ReportTimer.Enabled = false;
+        __ReportTimer.Dispose();
+      }
     }
 
     protected override void DoOnStart(ManagableThreadJob Job)

@@ -125,9 +125,13 @@ namespace NetFSTools
 					{
 						SyncronizedCall(OnReaderException, this, __CurrentReaderPosition, readSize, Ex);
 
-						// On failure a null is queued, so the consumer can tell that the chunk at
-						// this position is missing.
-						__ReadyBuffers.Enqueue(null);
+						// On failure an element without a buffer is queued, so the consumer can tell
+						// that the chunk at this position is missing.
+						SpaceReaderQueueElement	missing	= new SpaceReaderQueueElement();
+
+						missing.SpacePosition		= __CurrentReaderPosition;
+
+						__ReadyBuffers.Enqueue(missing);
 
 						// The same buffer is used again for the next chunk, because it was never
 						// handed to the consumer.

@@ -124,6 +124,7 @@ namespace NetFSTools
         {
             __Space = Space;
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter F = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            F.Binder = new ScannerContextBinder();
             ScannerContextData SerializeData = (ScannerContextData)F.Deserialize(LoadFrom);
             __SectorSize = SerializeData.SectorSize;
             __StructuresByClass = SerializeData.StructuresByClass;
@@ -134,6 +135,35 @@ namespace NetFSTools
             __Validators = SerializeData.Validators;
             __Partitions = SerializeData.Partitions;
 
+        }
+
+        /// <summary>
+        /// A loaded context may only hold this library's types, validators, and the collections and
+        /// simple values they are kept in; any other type in the stream is refused.
+        /// </summary>
+        sealed class ScannerContextBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type T = Type.GetType(typeName + ", " + assemblyName, false);
+                if (T == null || !__IsAllowed(T))
+                    throw new System.Runtime.Serialization.SerializationException("Type not allowed in a scanner context: " + typeName);
+                return T;
+            }
+
+            static bool __IsAllowed(Type T)
+            {
+                if (T.IsArray)
+                    return __IsAllowed(T.GetElementType());
+                if (T.Assembly == typeof(FSScannerContext).Assembly || typeof(FSStructureValidator).IsAssignableFrom(T) || T.IsPrimitive || T == typeof(string))
+                    return true;
+                if (T.IsGenericType && T.Namespace == "System.Collections.Generic")
+                {
+                    Type G = T.GetGenericTypeDefinition();
+                    return G == typeof(List<>) || G == typeof(Dictionary<,>) || G == typeof(KeyValuePair<,>) || G.Name.EndsWith("EqualityComparer`1");
+                }
+                return false;
+            }
         }
 
         public void Save(Stream SaveTo)
@@ -338,7 +368,7 @@ namespace NetFSTools
                 {
                     try
                     {
-                        __Space.ReadData(Sector * __SectorSize, __SectorSize, SectorSegment);
+                        __Space.ReadData((ulong)Sector * __SectorSize, __SectorSize, SectorSegment);
                         if (Validator.Validate(SectorSegment, this, ref ValidatedSize) != EStructureValidationStatus.Valid)
                             if (NewTotal < 255) NewTotal++;
                     }
@@ -358,7 +388,7 @@ namespace NetFSTools
                 {
                     try
                     {
-                        __Space.ReadData(FSS.Sector * __SectorSize, __SectorSize, SectorSegment);
+                        __Space.ReadData((ulong)FSS.Sector * __SectorSize, __SectorSize, SectorSegment);
                         FSStructureValidator Validator = __Validators[FSS.ValidatorIndex];
                         if (Validator.Validate(SectorSegment, this, ref ValidatedSize) != EStructureValidationStatus.Valid)
                             if (NewTotal < 255) NewTotal++;
@@ -369,7 +399,8 @@ namespace NetFSTools
                         break;
                 }
             }
-            return (byte)((NewTotal * 255) / Sc);
+            // With nothing to validate there is nothing found invalid.
+            return (byte)(Sc == 0 ? 0 : (NewTotal * 255) / Sc);
         }
     }
 
@@ -539,6 +570,9 @@ namespace NetFSTools
                     if (__SpaceReader.ReadComplete) break;
                     continue;
                 }
+                // A chunk that could not be read comes without a buffer and was reported already.
+                if (SRQE.Buffer == null)
+                    continue;
                 __ProcessBlock(SRQE.Buffer, SRQE.SpacePosition);
                 __SpaceReader.EnqueueFreeBuffer(SRQE.Buffer);
             }

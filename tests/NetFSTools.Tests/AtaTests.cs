@@ -34,7 +34,7 @@ namespace NetFSTools.Tests
             Text(sector, 54, "TEST DISK MODEL", 40);
             sector[99] = 0x02;                // word 49 bit 9: LBA
             sector[120] = 0x00; sector[121] = 0x10; // words 60-61: 0x1000 sectors
-            sector[256] = 0x02;               // word 128: locked high
+            sector[256] = 0x03;               // word 128: security supported and enabled, not locked
 
             ATADeviceInfo info = new ATADeviceInfo(Identify(sector));
             Assert.Equal("TEST DISK MODEL", info.Model);
@@ -44,7 +44,9 @@ namespace NetFSTools.Tests
             Assert.False(info.LBA48Supported);
             Assert.Equal(0x1000ul, info.SectorCount);
             Assert.Equal(512u, info.SectorSize);
-            Assert.Equal(LockedStatus.lsLockedHigh, info.LockedStatus);
+            Assert.Equal(LockedStatus.lsNotLocked, info.LockedStatus);
+            sector[256] = 0x07;               // bit 2: locked, at the high level
+            Assert.Equal(LockedStatus.lsLockedHigh, new ATADeviceInfo(Identify(sector)).LockedStatus);
 
             sector[167] = 0x04;               // word 83 bit 10: LBA48
             sector[200] = 0x34; sector[201] = 0x12; sector[202] = 0x01; // words 100-103

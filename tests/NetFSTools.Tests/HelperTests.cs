@@ -72,6 +72,10 @@ namespace NetFSTools.Tests
                 Assert.True(bits.FindBitFrom(3, true, ref pos));
                 Assert.Equal(5ul, pos);
                 Assert.Throws<SpaceAccessViolation>(() => bits.BitState(8192));
+                // the 64 KiB window holds only the 1 KiB of the space
+                Segment ones = new Segment(1024);
+                System.Runtime.InteropServices.Marshal.Copy(Enumerable.Repeat((byte)0xFF, 1024).ToArray(), 0, ones.Data, 1024);
+                Assert.False(new LinearSpaceBitmapper(ones).FindBitFrom(0, false, ref pos));
                 Assert.Throws<Exception>(() => bits.SetBitState(0, true));
             }
         }

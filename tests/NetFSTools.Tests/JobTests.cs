@@ -120,7 +120,37 @@ namespace NetFSTools.Tests
                 job.Stop();
                 while (!job.WaitCompletion(10, false)) Application.DoEvents();
                 Assert.Equal(Thread.CurrentThread.ManagedThreadId, startThread);
+
+                // null clears the control, and events then run on the job thread
+                PlainJob plain = new PlainJob { Sleep = 0, SyncronizationControl = control };
+                plain.SyncronizationControl = null;
+                plain.OnStart += j => startThread = Thread.CurrentThread.ManagedThreadId;
+                plain.Run();
+                Assert.True(plain.WaitCompletion(10000, false));
+                Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, startThread);
             }
+        }
+
+        [Fact]
+        public void SynchronizationControlCanBeSetWhileAnEventWaitsForIt()
+        {
+            // the UI thread sets the control while the job thread waits in Invoke for it
+            Thread ui = new Thread(() =>
+            {
+                using (Control control = new Control())
+                {
+                    control.CreateControl();
+                    IntPtr handle = control.Handle;
+                    PlainJob job = new PlainJob { Sleep = 0, SyncronizationControl = control };
+                    job.Run();
+                    Thread.Sleep(200);
+                    job.SyncronizationControl = control;
+                    while (!job.WaitCompletion(10, false)) Application.DoEvents();
+                }
+            });
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(ui.Join(20000));
         }
     }
 }

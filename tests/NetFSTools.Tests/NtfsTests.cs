@@ -40,6 +40,7 @@ namespace NetFSTools.Tests
                 Assert.DoesNotContain("gone.bin", root);
 
                 Assert.True(FSHelpers.IsDirectory("docs/sub", fs));
+                Assert.True(FSHelpers.IsDirectory("docs/sub/", fs));
                 Assert.Null(FSHelpers.FSObjectForPath("docs/missing.txt", fs));
                 IFSFile big = FSHelpers.FileForPath("/DOCS/sub/big.bin", fs);
                 Assert.Equal(new[] { "./docs/sub/big.bin" }, FSHelpers.PathForDescriptor(big.Descriptor, fs, false));
@@ -76,6 +77,7 @@ namespace NetFSTools.Tests
                 // records never written have no FILE magic and are passed over by the handler
                 Assert.InRange(entries.Length, 24, (int)fs.MFT.TotalMFTRecords);
                 Assert.Equal(new[] { "$MFT" }, entries[0].EnumFileNames().Select(n => n.FileName));
+                Assert.Equal(FileAttributes.Hidden | FileAttributes.System, entries[0].EnumFileNames().Single().Attributes);
                 NTFSFile[] files = fs.MFT.EnumFiles(NTFSMFT.MFTEnumTolerantHandler, fs).ToArray();
                 NTFSFile gone = files.Single(f => f.HasFileName("gone.bin"));
                 Assert.True(gone.BaseEntry.IsDeleted);

@@ -80,6 +80,7 @@ namespace NetFSTools.Tests
                 saved.Position = 0;
                 // the signature is gone as well: 3 of the 4 structures checked count
                 Assert.Equal(3 * 255 / 4, new FSScannerContext(saved, space).Validate());
+                Assert.Equal(0, new FSScannerContext(space, 512).Validate());
             }
         }
 

@@ -46,7 +46,7 @@ namespace Communication.Tcp
                 throw new ArgumentNullException("buffer");
             }
 
-            if (startIndex < 0 || startIndex >= buffer.Length)
+            if (startIndex < 0 || startIndex > buffer.Length)
             {
                 throw new ArgumentOutOfRangeException("startIndex");
             }

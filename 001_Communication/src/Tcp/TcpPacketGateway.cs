@@ -95,6 +95,7 @@ namespace Communication.Tcp
             catch (SocketException ex)
             {
                 Logger.FileLogger.WriteError(LOG_MESSAGE_PREFIX + ex.Message);
+                socket.Close();
             }
         }
 
@@ -194,6 +195,11 @@ namespace Communication.Tcp
             {
                 // NOTE: answer is blocked (it may waits for a while)
                 var readBytes = socket.Receive(headerBuffer, receiveBytesCount, SocketFlags.None);
+                // The header may come in several segments; a closed connection stops the reading.
+                for (var moreBytes = readBytes; moreBytes > 0 && readBytes < receiveBytesCount; readBytes += moreBytes)
+                {
+                    moreBytes = socket.Receive(headerBuffer, readBytes, receiveBytesCount - readBytes, SocketFlags.None);
+                }
                 if (readBytes != receiveBytesCount)
                 {
                     throw new TcpCommunicationException("readBytes != size");
@@ -276,6 +282,10 @@ namespace Communication.Tcp
                     Int32 lenXXX = (header.Length - receivedBytesXXX) > PACKET_BUFFER_SIZE ? PACKET_BUFFER_SIZE : (header.Length - receivedBytesXXX);
 
                     Int32 readBytesXXX = socket.Receive(dataBuffer, lenXXX, SocketFlags.Partial);
+                    if (readBytesXXX == 0)
+                    {
+                        throw new TcpCommunicationException("Connection closed before the whole packet was read");
+                    }
 
                     receivedBytesXXX += readBytesXXX;
 
@@ -303,7 +313,15 @@ namespace Communication.Tcp
         {
             if (__CreateNotificationConnection)
             {
-                ListenInternal(__NotifySocket, __NotifyHeader, __NotifyData, true);
+                // A dropped notify connection ends listening; it must not end the process.
+                try
+                {
+                    ListenInternal(__NotifySocket, __NotifyHeader, __NotifyData, true);
+                }
+                catch (TcpCommunicationException ex)
+                {
+                    Logger.FileLogger.WriteError(LOG_MESSAGE_PREFIX + ex.Message);
+                }
             }
         }
 

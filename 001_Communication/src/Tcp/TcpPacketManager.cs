@@ -174,7 +174,10 @@ namespace Communication.Tcp {
     /// <returns>Ping id received from the server.</returns>
     public static byte Ping(byte b) {
       byte[] sendedData = new byte[] { b };
-      byte[] receivedData = __TcpPacketGateway.Send(sendedData);
+      byte[] receivedData;
+      lock (__Instance.__SendReceiveLockObject) {
+        receivedData = __TcpPacketGateway.Send(sendedData);
+      }
       return receivedData[0];
     }
 
