@@ -105,6 +105,14 @@ namespace NetFSTools.Tests
                 none.WaitCompletion();
                 Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, none.CompleteonStatus);
                 Assert.Equal(0, empty.Partitions.Count);
+
+                // a signature 63 sectors below its placement gives no partition either
+                empty.AddFileSignatureSector(0, 10);
+                empty.AddFilePlacement(0, 73);
+                none = new ArtificialPartitionFinder(empty, 4, 0);
+                none.Start();
+                none.WaitCompletion();
+                Assert.Equal(0, empty.Partitions.Count);
             }
         }
 
@@ -181,6 +189,30 @@ namespace NetFSTools.Tests
                 Assert.NotEmpty(streams);
                 foreach (string stream in streams)
                     Assert.Equal("stream " + stream.Substring(stream.LastIndexOf(":s") + 2) + " holds a line of about sixty bytes of plain text\n", File.ReadAllText(stream));
+            }
+        }
+
+        class StopOnFirstFile : RecoverJob.UserSelectedFilesConfiguration
+        {
+            readonly RecoverJob job;
+            public StopOnFirstFile(FileSystemBlock block, RecoverJob job) : base(block, job) { this.job = job; }
+            public override string GenerateFileName(FSFileItem Item) { job.Stop(); return base.GenerateFileName(Item); }
+        }
+
+        [Fact]
+        public void FileCutShortByAStopIsAFailure()
+        {
+            using (OSFileSpace disk = Images.Open("ntfs-disk.img"))
+            {
+                FileSystemBlock block = Rebuild(disk, Scan(disk, false));
+                FSFileItem big = (FSFileItem)Child(block, (FSDirectoryItem)Child(block, (FSDirectoryItem)Child(block, block.RootDirectory, "docs"), "sub"), "big.bin");
+                block.UserSelectItem(big, true);
+                string output = Images.NewDir();
+                List<string> recovered = new List<string>(), failed = new List<string>();
+                Recover(block, job => new StopOnFirstFile(block, job) { RecoverFolderName = output }, recovered, failed);
+                Assert.Empty(recovered);
+                Assert.Equal(new[] { "big.bin: Recovery stopped: " + Path.Combine(output, "docs", "sub", "big.bin") }, failed);
+                Assert.False(File.Exists(Path.Combine(output, "docs", "sub", "big.bin")));
             }
         }
 

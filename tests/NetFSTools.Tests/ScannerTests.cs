@@ -104,6 +104,42 @@ namespace NetFSTools.Tests
             }
         }
 
+        class SpaceWithABadChunk : ILinearSpace
+        {
+            public ILinearSpace Inner;
+            public ulong BadPos;
+            public ulong Size { get { return Inner.Size; } }
+            public void ReadData(ulong StartPos, uint Size, Segment Destination)
+            {
+                if (StartPos == BadPos) throw new IOException("bad chunk");
+                Inner.ReadData(StartPos, Size, Destination);
+            }
+        }
+
+        [Fact]
+        public void ScanGoesOnPastAChunkThatCannotBeRead()
+        {
+            const int chunk = 5 * 1024 * 1024;
+            string path = Path.Combine(Images.NewDir(), "bad.img");
+            using (FileStream f = File.Create(path))
+            {
+                f.SetLength(4 * chunk);
+                f.Position = 3 * chunk + 512;
+                f.Write(Encoding.ASCII.GetBytes("%PDF-1.4"), 0, 8);
+            }
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                FSScannerContext context = new FSScannerContext(new SpaceWithABadChunk { Inner = space, BadPos = 2 * chunk }, 512);
+                FSScanner scanner = NewScanner(context);
+                ulong badPos = 0;
+                scanner.OnScannerException += (c, s, pos, e) => badPos = pos;
+                scanner.Start();
+                scanner.WaitCompletion();
+                Assert.Equal(2ul * chunk, badPos);
+                Assert.Equal(new uint[] { 3 * chunk / 512 + 1 }, context.FileSignatureSectors[4].EnumItems().ToArray());
+            }
+        }
+
         [Fact]
         public void ScanCanBePausedResumedAndStopped()
         {
