@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ATADevices;
 using ATADevices.Information;
 using Communication;
@@ -131,6 +135,63 @@ namespace Communication.Tests
             CommandPacket decoded = serializer.TransformBytesToScsiVerifyCommand(router.SendQuickCommand(bytes));
             Assert.Equal(new CommandPacket(Commands.SCSI_VERIFY_SECTORS, 1, 0, false, ATADeviceLocation.Slave, 16), decoded);
             Assert.Equal(1, decoded.ChannelIndex);
+        }
+
+        static byte[] Frame(byte[] data)
+        {
+            byte[] frame = new byte[5 + data.Length];
+            BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
+            frame[4] = Crc32Calculator.ProcessSimpleSum(data);
+            data.CopyTo(frame, 5);
+            return frame;
+        }
+
+        /// <summary>Reads a whole one-byte quick command: its header and its byte.</summary>
+        static void ReadQuickCommand(Socket server)
+        {
+            byte[] request = new byte[6];
+            for (int read = 0; read < request.Length; ) read += server.Receive(request, read, request.Length - read, SocketFlags.None);
+        }
+
+        [Fact]
+        public void SplitHeadersAndClosedConnectionsAreHandled()
+        {
+            router.Stop();
+            stopped = true;
+            TcpListener send = new TcpListener(IPAddress.Loopback, 0), notify = new TcpListener(IPAddress.Loopback, 0);
+            send.Start();
+            notify.Start();
+            CommandPacketRouter own = new CommandPacketRouter("127.0.0.1", (ushort)((IPEndPoint)send.LocalEndpoint).Port, (ushort)((IPEndPoint)notify.LocalEndpoint).Port);
+            using (Socket server = send.AcceptSocket())
+            using (Socket notifier = notify.AcceptSocket())
+            {
+                // the reply header comes in two segments
+                Task<byte[]> reply = Task.Run(() => own.SendQuickCommand(new byte[] { 1 }));
+                ReadQuickCommand(server);
+                byte[] frame = Frame(new byte[] { 7, 8 });
+                server.Send(frame, 2, SocketFlags.None);
+                Thread.Sleep(100);
+                server.Send(frame, 2, frame.Length - 2, SocketFlags.None);
+                Assert.Equal(new byte[] { 7, 8 }, reply.Result);
+
+                // the notify connection drops: the listening thread logs it and the process goes on
+                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Communication.log");
+                int logged = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+                notifier.Close();
+                for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length == logged); i++) Thread.Sleep(100);
+                Assert.Contains("[Communication] readBytes != size", File.ReadAllLines(log).Skip(logged).Single());
+
+                // the server closes the connection in the middle of a reply body
+                Task<Exception> cut = Task.Run(() => Record.Exception(() => own.SendQuickCommand(new byte[] { 2 })));
+                ReadQuickCommand(server);
+                server.Send(Frame(new byte[10]), 8, SocketFlags.None);
+                server.Close();
+                Assert.True(cut.Wait(10000));
+                Assert.IsType<TcpCommunicationException>(cut.Result);
+            }
+            own.Stop();
+            send.Stop();
+            notify.Stop();
         }
 
         [Fact]

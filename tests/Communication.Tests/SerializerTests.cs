@@ -81,6 +81,23 @@ namespace Communication.Tests
             Assert.False(CommunicationClassMapping.IsObjectType(typeof(string)));
         }
 
+        public class PublicFields
+        {
+            public int Count;
+            public string Name;
+        }
+
+        [Fact]
+        public void AdapterCarriesPublicFields()
+        {
+            CommandPacketAdapter adapter = new CommandPacketAdapter();
+            CommandPacket back = adapter.TransformToCommandPacket(adapter.TransformToDataPacket(
+                new CommandPacket(Commands.RESET, 0, 0, false, new PublicFields { Count = 3, Name = "n" })));
+            PublicFields fields = (PublicFields)back.Parameters[0];
+            Assert.Equal(3, fields.Count);
+            Assert.Equal("n", fields.Name);
+        }
+
         [Fact]
         public void HelpersComputeChecksumsConversionsAndEquality()
         {
