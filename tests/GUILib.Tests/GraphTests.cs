@@ -94,6 +94,10 @@ namespace GUILib.Tests
                 graph.Invalidate();
                 Application.DoEvents();
                 Assert.Equal(0, CountPixels(graph, Green));
+
+                // the last slot has no slot after it to mark
+                graph.MaxX = 100000;
+                graph.AddValue(new DataPoint(99999, 1000000), CursorDirection.Forward);
             }
         }
 

@@ -28,6 +28,8 @@ namespace GUILib.Tests
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[123]);
             Assert.Equal(123, MiscUtils.FileSize(file));
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(123, MiscUtils.FileSize(file));
             File.Delete(file);
             Assert.Equal(0, MiscUtils.FileSize(file));
         }
