@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using NetFSTools;
 using Xunit;
@@ -68,6 +69,29 @@ namespace NetFSTools.Tests
         }
 
         [Fact]
+        public void CompressionUnitSplitOverTwoRunsIsDecompressed()
+        {
+            using (OSFileSpace space = Images.Open("ntfs.img"))
+            {
+                NTFS_FS fs = new NTFS_FS(space);
+                NTFSFile text = (NTFSFile)FSHelpers.FileForPath("packed/text.txt", fs);
+                ExtentList split = new ExtentList();
+                foreach (Extent e in ((NTFSBigDataStreamDescriptor)text.DefaultDataStreamDescriptor).ExtentList)
+                {
+                    bool first = split.Count == 0;
+                    split.AddMapping(e.VCN, e.Tag, first ? 1 : e.Length);
+                    if (first) split.AddMapping(e.VCN + 1, e.Tag + 1, e.Length - 1);
+                }
+                Assert.Equal(ulong.MaxValue - 1, split[2].Tag);
+                Segment block = new Segment(16 * 1024);
+                new NTFSCompressedSpace(fs.Space, split, 4).ReadClusters(0, 16, block);
+                byte[] bytes = new byte[block.Size];
+                Marshal.Copy(block.Data, bytes, 0, bytes.Length);
+                Assert.Equal(Lines().Substring(0, 16 * 1024), Encoding.ASCII.GetString(bytes));
+            }
+        }
+
+        [Fact]
         public void MFTEnumerationFindsEveryRecordAndTheDeletedOne()
         {
             using (OSFileSpace space = Images.Open("ntfs.img"))
@@ -85,6 +109,15 @@ namespace NetFSTools.Tests
                 Assert.True(files.Single(f => f.HasFileName("sub")).BaseEntry.IsDirectoryEntry);
                 Assert.Equal(2, files.Single(f => f.HasFileName("small.txt")).DataStreamCount);
                 Assert.Equal(15, files.Single(f => f.HasFileName("many.txt")).DataStreamCount);
+
+                // the saved bytes go back at the end of every sector of an index block, the last too
+                NTFSIndexBlockAttr indx = files.Single(f => f.HasFileName(".")).EnumIndexBlocksForName("$I30").First();
+                Segment raw = new Segment(4096);
+                fs.Space.ReadClusters(indx.ExtentList[0].Tag, 4, raw);
+                short saved = Marshal.ReadInt16(raw.Data, Marshal.ReadInt16(raw.Data, 4) + 2 * 8);
+                Assert.NotEqual(saved, Marshal.ReadInt16(raw.Data, 4094));
+                new NTFSIndexBlock(raw, 512, false);
+                Assert.Equal(saved, Marshal.ReadInt16(raw.Data, 4094));
             }
         }
 
