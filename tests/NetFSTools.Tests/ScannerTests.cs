@@ -52,6 +52,12 @@ namespace NetFSTools.Tests
                 Assert.Equal(512u, loaded.SectorSize);
                 Assert.Equal(new uint[] { 12000 }, loaded.FileSignatureSectors[4].EnumItems().ToArray());
                 Assert.True(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.PDF"));
+
+                // a signature 6 GiB further on is read at its own place
+                saved.Position = 0;
+                FSScannerContext far = new FSScannerContext(saved, new SpaceWithACopyFarAway { Inner = space });
+                far.AddFileSignatureSector(4, 12000 + (uint)(SpaceWithACopyFarAway.Shift / 512));
+                Assert.Equal(2 * 255 / 5, far.Validate());
                 Assert.False(((BaseFileSignatureValidator)loaded.Validators[4]).CheckFileNameExtension("report.txt"));
             }
         }
@@ -101,6 +107,20 @@ namespace NetFSTools.Tests
                 scanner.WaitCompletion();
                 Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, scanner.CompleteonStatus);
                 Assert.Equal(new uint[] { 5555, 7001 }, context.FileSignatureSectors[4].EnumItems().ToArray());
+            }
+        }
+
+        /// <summary>The inner space, then zeros, then the inner space again from 6 GiB on.</summary>
+        class SpaceWithACopyFarAway : ILinearSpace
+        {
+            public const ulong Shift = 6ul << 30;
+            public ILinearSpace Inner;
+            public ulong Size { get { return Shift + Inner.Size; } }
+            public void ReadData(ulong StartPos, uint Size, Segment Destination)
+            {
+                if (StartPos >= Shift) Inner.ReadData(StartPos - Shift, Size, Destination);
+                else if (StartPos < Inner.Size) Inner.ReadData(StartPos, Size, Destination);
+                else Destination.FillZero();
             }
         }
 
