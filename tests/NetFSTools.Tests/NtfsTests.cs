@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -118,6 +119,29 @@ namespace NetFSTools.Tests
                 Assert.NotEqual(saved, Marshal.ReadInt16(raw.Data, 4094));
                 new NTFSIndexBlock(raw, 512, false);
                 Assert.Equal(saved, Marshal.ReadInt16(raw.Data, 4094));
+            }
+        }
+
+        [Fact]
+        public void FileWithAnExtensionRecordOfAnotherFileIsSkipped()
+        {
+            string path = Images.Extract("ntfs.img");
+            ulong many;
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+                many = new NTFS_FS(space).MFT.EnumFiles(NTFSMFT.MFTEnumTolerantHandler, new NTFS_FS(space)).Single(f => f.HasFileName("many.txt")).BaseEntry.MFTRef & CommonConstants.NTFS_MFT_REF_MASK;
+            // the extension record of many.txt now names record 0 as its base
+            byte[] image = File.ReadAllBytes(path);
+            int record = Enumerable.Range(0, image.Length / 1024).Select(r => r * 1024)
+                .Single(r => Encoding.ASCII.GetString(image, r, 4) == "FILE" && (BitConverter.ToUInt64(image, r + 0x20) & CommonConstants.NTFS_MFT_REF_MASK) == many);
+            new byte[8].CopyTo(image, record + 0x20);
+            image[record + 0x20] = 0x01;
+            File.WriteAllBytes(path, image);
+            using (OSFileSpace space = new OSFileSpace(path, OSFileOpenMode.omReadOnly, 512))
+            {
+                NTFS_FS fs = new NTFS_FS(space);
+                NTFSFile[] files = fs.MFT.EnumFiles(NTFSMFT.MFTEnumTolerantHandler, fs).ToArray();
+                Assert.Contains(files, f => f.HasFileName("small.txt"));
+                Assert.DoesNotContain(files, f => (f.BaseEntry.MFTRef & CommonConstants.NTFS_MFT_REF_MASK) == many);
             }
         }
 
