@@ -458,21 +458,21 @@ namespace NetFSTools
             // The targets are read under the semaphore and called after it is released, so the UI
             // thread can set a new target while a call waits for it.
             __SyncControlSemaphore.WaitOne();
-            System.Windows.Forms.Control SyncronizationControl = __SyncronizationControl;
-            System.Windows.Threading.Dispatcher WPFSyncronizationDispatcher = __WPFSyncronizationDispatcher;
+            System.Windows.Forms.Control TargetControl = __SyncronizationControl;
+            System.Windows.Threading.Dispatcher TargetDispatcher = __WPFSyncronizationDispatcher;
             __SyncControlSemaphore.Release();
             try
             {
-                if (SyncronizationControl != null)
+                if (TargetControl != null)
                 {
                     // A control being disposed cannot marshal calls, so the delegate runs on the
                     // calling thread instead.
-                    if (!SyncronizationControl.Disposing && !SyncronizationControl.IsDisposed)
-                        return SyncronizationControl.Invoke(D, args);
+                    if (!TargetControl.Disposing && !TargetControl.IsDisposed)
+                        return TargetControl.Invoke(D, args);
                     else
                         return D.DynamicInvoke(args);
                 }
-                else if (WPFSyncronizationDispatcher != null)
+                else if (TargetDispatcher != null)
                 {
                     // Dispatcher.Invoke takes the first argument separately from the rest, so args
                     // are split: (job, ex) becomes job plus an array holding ex.
@@ -481,10 +481,10 @@ namespace NetFSTools
                         object[] rest_args = new object[args.Length - 1];
                         object first_arg = args[0];
                         Array.Copy(args, 1, rest_args, 0, args.Length - 1);
-                        return WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D, first_arg, rest_args);
+                        return TargetDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D, first_arg, rest_args);
                     }
                     else
-                        return WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D);
+                        return TargetDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, D);
                 }
                 else
                     return D.DynamicInvoke(args);
